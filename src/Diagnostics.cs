@@ -107,6 +107,7 @@ namespace ZentaTra
         private static string Redact(string value)
         {
             value = Regex.Replace(value ?? "", @"[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,}", "[email]", RegexOptions.IgnoreCase);
+            value = Regex.Replace(value, @"(?i)\bbearer\s+[A-Za-z0-9._~+/-]+=*", "Bearer [hidden]");
             value = Regex.Replace(value, @"(?i)(bearer|token|password|privatekey|presharedkey)\s*[:=]\s*[^\s,;]+", "$1=[hidden]");
             // Line breaks become spaces so each entry stays on one log line.
             return value.Replace("\r", " ").Replace("\n", " ");
