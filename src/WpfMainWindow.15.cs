@@ -53,6 +53,18 @@ namespace ZentaTra
         readonly Dictionary<string, Task<long>> pendingLatency = new Dictionary<string, Task<long>>();
         readonly SemaphoreSlim latencySlots = new SemaphoreSlim(4);
         TextBlock protocolValue;
+        bool sessionReady, refreshingHomeCatalog;
+        int connectionGeneration, latencyGeneration, homeGeneration;
+        CancellationTokenSource latencyCancellation = new CancellationTokenSource();
+        string homeProtocolView = "awg", homeDraftProtocol, homeDraftFocus, awgWarningReason;
+        Dictionary<string, TextBlock> homePings;
+        List<string> homeOrderDraft;
+        HomeDragPayload homeActiveDrag;
+        readonly Dictionary<string, double> homeScrollOffsets = new Dictionary<string, double>();
+        static ControlTemplate homeMenuTemplate;
+        static Style homeMenuItemStyle, homeMenuCheckedItemStyle;
+        static bool? homeMenuCacheTheme;
+        readonly object connectionGate = new object();
 
         [DllImport("dwmapi.dll", PreserveSig = true)]
         static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
