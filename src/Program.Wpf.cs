@@ -65,24 +65,6 @@ namespace ZentaTra
             }
         }
 
-        async void Logout()
-        {
-            try
-            {
-                string[] login = SecureStore.Load();
-                // The third stored login field is remembered before the store is cleared; a
-                // shorter or missing record is skipped.
-                if(login!=null && login.Length>2) KnownAccountStore.Remember(login[2]);
-                await Task.Run(() => tunnel.Disconnect());
-                await api.Logout();
-                SecureStore.Clear();
-                servers.Clear();
-                selected = null;
-                Login("");
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message); }
-        }
-
         void Settings()
         {
             ContentPanel("Настройки");
@@ -158,11 +140,6 @@ namespace ZentaTra
                 Login("");
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
-        }
-
-        async void TestConnection(Button button)
-        {
-            await RunConnectionTest(button);
         }
 
         async void RestoreInternet(Button button)

@@ -40,18 +40,6 @@ namespace ZentaTra
             await Toggle();
         }
 
-        private async void RefreshServerLatency(Dictionary<string, object> server, TextBlock target)
-        {
-            if (!IsVisible || WindowState == WindowState.Minimized)
-                return;
-
-            var latency = await MeasureServerLatency(V(server, "server_ip", ""), true);
-            // The window, server and target are checked again after the await because the
-            // selection or the latency text block can change while the probe runs.
-            if (IsVisible && WindowState != WindowState.Minimized && ReferenceEquals(server, selected) && ReferenceEquals(target, serverLatencyValue))
-                SetLatencyText(target, latency);
-        }
-
         private async void RefreshVisibleLatencyAsync()
         {
             if (refreshingVisibleLatency || !IsVisible || WindowState == WindowState.Minimized ||

@@ -60,7 +60,6 @@ finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  /// </summary>
  async void GoOffline(){if(changingConnection)return;changingConnection=true;try{await Task.Run(()=>{lock(connectionGate){DisconnectLocked(quiet:true);}});
  connected=false;ShowOfflineSession();}catch(Exception a){MessageBox.Show(a.Message);}finally{changingConnection=false;}}
- async void Logout(){await LogoutSession();}
  sealed partial class LoginForm{public string loginDevice;public TextBox email;public PasswordBox password;public TextBlock errorText;public Button login;public Func<Task>submit;public WpfMainWindow owner;
  public async Task SubmitAsync(){
  if(string.IsNullOrWhiteSpace(email.Text)||string.IsNullOrEmpty(password.Password)){errorText.Text="Введите почту и пароль";return;}

@@ -36,6 +36,18 @@ namespace ZentaTra
     internal sealed partial class WpfMainWindow : Window
     {
         /// <summary>
+        /// Shows an account screen as the whole window content: the card is centred in a
+        /// scrollable frame and the given field, when there is one, takes the focus.
+        /// </summary>
+        private void ShowAuthCard(StackPanel card, Control focus)
+        {
+            Clear();
+            var frame = Box(card, Card, new CornerRadius(22), new Thickness(24));
+            frame.MaxWidth = 400; frame.Margin = new Thickness(16); frame.VerticalAlignment = VerticalAlignment.Center;
+            root.Children.Add(new ScrollViewer { Content = frame, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            if (focus != null) focus.Loaded += delegate { focus.Focus(); };
+        }
+        /// <summary>
         /// Registration screen; a successful api.Register hands the trimmed email to
         /// VerifyRegistration.
         /// </summary>
