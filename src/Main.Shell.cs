@@ -242,27 +242,6 @@ namespace ZentaTra
           PingLog.Trace(key,"label-available generation-current="+(generation==latencyGeneration));
         }
         /// <summary>
-        /// Starts latency refreshes for the sorted display servers that have a label in homePings.
-        /// Each refresh is fire-and-forget, so probes for different servers run concurrently.
-        /// </summary>
-        async void RefreshVisibleLatency()
-        {
-          if(homePings==null) return;
-          var generation=latencyGeneration;
-          var cancellation=latencyCancellation;
-          var seenKeys=new HashSet<string>(StringComparer.Ordinal);
-          var servers=SortedDisplayServers();
-          foreach(var server in servers){
-            // Stops starting new probes as soon as an invalidation bumps the generation or cancels
-            // the token captured at the start.
-            if(generation!=latencyGeneration||cancellation.IsCancellationRequested) return;
-            // Duplicate server ids are skipped, so two entries with the same id start only one
-            // refresh for the shared label.
-            var key=ServerId(server);if(!seenKeys.Add(key)||!homePings.ContainsKey(key))continue;
-            RefreshServerLatency(server,homePings[key]);
-          }
-        }
-        /// <summary>
         /// The generation is bumped first, so any probe still running fails its generation check
         /// and does not cache its result. Cancelling before replacing the source signals probes
         /// holding the old token.
@@ -327,59 +306,6 @@ namespace ZentaTra
         {
           var key=LatencyKey(server);value=-1;DateTime at;
           return latencyCache.TryGetValue(key,out value)&&latencyMeasuredAt.TryGetValue(key,out at)&&DateTime.UtcNow-at<TimeSpan.FromSeconds(30);
-        }
-        async Task<long> MeasureServerLatency(Dictionary<string,object> server,bool fresh=false)
-        {
-          // The generation and token are captured before any await, so the result can later be
-          // checked against the state the probe was started under.
-          var key=LatencyKey(server);var generation=latencyGeneration;var cancellation=latencyCancellation;
-          if(key=="")return -1;
-          // Passing fresh=true skips the cache but still joins a probe already running for the
-          // same key.
-          long cached;if(!fresh&&TryCachedLatency(server,out cached))return cached;
-          Task<long> pending;
-          if(pendingLatency.TryGetValue(key,out pending)){
-            PingLog.Trace(key,"join-active-measurement");
-            // Concurrent callers for one key share a single task instead of starting parallel
-            // probes.
-            return await pending;
-          }
-          System.Net.IPAddress directAddress=null;int directPort=0;bool tcp=DirectTcpLatency.UsesTcp(server)&&DirectTcpLatency.Endpoint(server,out directAddress,out directPort);
-          PingLog.Trace(key,"start tcp="+tcp+" generation="+generation);
-          pending=tcp?ProbeServerLatency(directAddress,directPort,cancellation.Token):VpnProtectedPing.Probe(V(server,"server_ip",""),cancellation.Token);
-          pendingLatency[key]=pending;
-          long measured;
-          // The entry is removed only if the dictionary still holds this exact task and no
-          // invalidation happened. After an invalidation the dictionary was cleared and may
-          // already hold a newer probe for the key, which must not be dropped.
-          try{measured=await pending;}finally{if(object.ReferenceEquals(pendingLatency.TryGetValue(key,out var current)?current:null,pending)&&generation==latencyGeneration)pendingLatency.Remove(key);}
-          PingLog.Trace(key,"complete value="+measured+" generation-current="+(generation==latencyGeneration)+" cancelled="+cancellation.IsCancellationRequested);
-          // Only results from the current generation with an uncancelled token are cached,
-          // including -1 failures. A failure is then reused for 30 seconds like any other value.
-          if(generation==latencyGeneration&&!cancellation.IsCancellationRequested){latencyCache[key]=measured;latencyMeasuredAt[key]=DateTime.UtcNow;}
-          return measured;
-        }
-        /// <summary>
-        /// Times a TCP connect to the endpoint in milliseconds and returns -1 on failure or
-        /// cancellation.
-        /// </summary>
-        async Task<long> ProbeServerLatency(System.Net.IPAddress address,int port,CancellationToken cancellation)
-        {
-          using(var client=new System.Net.Sockets.TcpClient(address.AddressFamily)){
-            var watch=Stopwatch.StartNew();
-            var connect=client.ConnectAsync(address,port);
-            // This delay never completes on its own; it finishes only when the token is cancelled.
-            // The wait therefore ends only when the connect completes or the token is cancelled.
-            var cancelled=Task.Delay(Timeout.Infinite,cancellation);
-            if(await Task.WhenAny(connect,cancelled)!=connect){
-              // The abandoned connect task keeps running after the client is disposed on return.
-              // This continuation reads its exception so a later fault is observed.
-              connect.ContinueWith(t=>{var ignored=t.Exception;},TaskContinuationOptions.OnlyOnFaulted);
-              return -1;
-            }
-            try{await connect;}catch(Exception){return -1;}
-            return watch.ElapsedMilliseconds;
-          }
         }
         /// <summary>
         /// Negative latency shows a dash in Muted, and anything else shows the value with "мс" in a

@@ -118,7 +118,7 @@ namespace ZentaTra
         /// hidden. When fresh is false, a cached value wins. Concurrent callers with the same key
         /// await one shared probe instead of starting new ones.
         /// </summary>
-        async Task<long> MeasureServerLatency(Dictionary<string,object> server,bool fresh)
+        async Task<long> MeasureServerLatency(Dictionary<string,object> server,bool fresh=false)
         {
             string host=V(server,"server_ip","");
             string key=LatencyKey(server);

@@ -77,13 +77,13 @@ namespace ZentaTra
             open.Click+=delegate{RestoreWindow();};
             menu.Items.Add(open);
             var disconnect=new Forms.ToolStripMenuItem("Отключить VPN");
-            // Bumping connectionGeneration and setting allowExit before the await lets the Closing
-            // handler pass without cancelling; the disconnect runs off the UI thread, its failures
-            // are swallowed, and shutdown happens in finally whatever the result.
-            disconnect.Click+=async delegate {changingConnection=true;connectionGeneration++;allowExit=true;tray.Visible=false;try{await Task.Run(()=>tunnel.Disconnect());}catch{}finally{changingConnection=false;System.Windows.Application.Current.Shutdown();}};
+            disconnect.Click+=delegate{TrayConnectionRequested();};
             menu.Items.Add(disconnect);
             menu.Items.Add(new Forms.ToolStripSeparator());
             var exit=new Forms.ToolStripMenuItem("Выйти");
+            // Bumping connectionGeneration and setting allowExit before the await lets the Closing
+            // handler pass without cancelling; the disconnect runs off the UI thread, its failures
+            // are swallowed, and shutdown happens in finally whatever the result.
             exit.Click+=async delegate {changingConnection=true;connectionGeneration++;allowExit=true;tray.Visible=false;try{await Task.Run(()=>tunnel.Disconnect());}catch{}finally{System.Windows.Application.Current.Shutdown();}};
             menu.Items.Add(exit);
             // The tray icon is taken from the running executable, with the system shield icon as a
@@ -129,7 +129,7 @@ namespace ZentaTra
             // Each rotated refresh token is saved together with the current deviceId, which
             // Restore sets from the refreshed session.
             api.RefreshTokenChanged=new Action<string>(delegate(string t){SecureStore.UpdateToken(t,deviceId);});
-            Loaded+=async delegate{await Restore();};
+            Loaded+=Window_Loaded;
         }
 
         private void ApplyTitleBarTheme()
@@ -214,22 +214,6 @@ namespace ZentaTra
                     break;
             }
         }
-        /// <summary>
-        /// When manual is false the check stays silent: only an available update shows a prompt,
-        /// and errors and the up-to-date case are hidden.
-        /// </summary>
-        private async Task CheckForUpdates(bool manual)
-        {
-            try
-            {
-                api.ConfigureApiAddress(settings.ApiAddress);
-                UpdateInfo update=await api.CheckForUpdateAsync(AppVersion.Current);
-                if(update!=null)await ShowUpdatePromptAsync(update);
-                else if(manual)ShowSimpleMessage("Обновления","Установлена актуальная версия: "+AppVersion.Current+".");
-            }
-            catch(Exception ex){if(manual)ShowSimpleMessage("Не удалось проверить обновления",ErrorFormatter.Describe(ex));}
-        }
-
         private static TextBlock T(string text,double size,System.Windows.Media.Brush color,FontWeight? weight=null)
         {
             return new TextBlock{Text=text,FontSize=size,Foreground=color,FontWeight=weight??FontWeights.Normal,TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center};
@@ -311,35 +295,6 @@ namespace ZentaTra
         private void Clear(){root.Children.Clear();}
 
         /// <summary>
-        /// Auth methods are fetched first and any failure there is ignored; without a saved session
-        /// the login form opens, otherwise the session is loaded, refreshed, the device id taken
-        /// from the refreshed data, servers fetched and the home view shown.
-        /// </summary>
-        private async Task Restore()
-        {
-            SessionData saved=SecureStore.Load();
-            NetworkAuthMethods methods=null;
-            try{if(saved!=null)api.ConfigureApiAddress(settings.ApiAddress);methods=await api.GetNetworkAuthMethodsAsync();}catch{}
-            if(saved==null){Login("");return;}
-            try
-            {
-                api.LoadSession(saved);
-                SessionData refreshed=await api.RefreshSessionAsync();
-                deviceId=refreshed.DeviceId;
-                servers=await api.GetServersAsync();
-                Home();
-            }
-            catch(ApiException ex) when(ex.StatusCode==401)
-            {
-                // A revoked session wipes the stored credentials and opens login with a message;
-                // any other failure keeps the saved session and shows the offline view.
-                if(IsRevokedSession(ex)){SecureStore.Clear();Login("Сессия отозвана. Войдите заново.");}
-                else ShowOfflineSession();
-            }
-            catch{ShowOfflineSession();}
-        }
-
-        /// <summary>
         /// sessionReady is cleared so a theme switch or ReturnToSessionView comes back to this view
         /// instead of Home.
         /// </summary>
@@ -351,10 +306,10 @@ namespace ZentaTra
             TextBlock txt=T("Сессия сохранена. Проверьте интернет и повторите попытку — вводить пароль заново не требуется.",13,Muted);
             txt.Margin=new Thickness(0,12,0,20);p.Children.Add(txt);
             p.Children.Add(Btn("Повторить подключение",Mint,async delegate{await Restore();},46));
-            p.Children.Add(Btn("Отключить VPN / снять Kill Switch",Card2,async delegate{changingConnection=true;try{allowExit=true;await Task.Run(delegate{tunnel.Disconnect();});}catch(Exception ex){MessageBox.Show(ErrorFormatter.Describe(ex),"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}finally{changingConnection=false;}},40));
+            p.Children.Add(Btn("Отключить VPN / снять Kill Switch",Card2,async delegate{changingConnection=true;try{allowExit=true;await Task.Run(delegate{tunnel.Disconnect();});}catch(Exception ex){MessageBox.Show(ApiFailurePolicy.Describe(ex.Message),"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}finally{changingConnection=false;}},40));
             // The session store, API session and server list are cleared in finally, so switching
             // accounts proceeds even when the disconnect throws.
-            p.Children.Add(Btn("Войти в другой аккаунт",SBrushes.Transparent,async delegate{changingConnection=true;try{allowExit=true;await Task.Run(delegate{tunnel.Disconnect();});}catch(Exception ex){MessageBox.Show(ErrorFormatter.Describe(ex),"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}finally{SecureStore.Clear();api.ClearSession();servers=new List<Dictionary<string,object>>();changingConnection=false;Login("");}},38));
+            p.Children.Add(Btn("Войти в другой аккаунт",SBrushes.Transparent,async delegate{changingConnection=true;try{allowExit=true;await Task.Run(delegate{tunnel.Disconnect();});}catch(Exception ex){MessageBox.Show(ApiFailurePolicy.Describe(ex.Message),"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}finally{SecureStore.Clear();_=api.Logout();servers=new List<Dictionary<string,object>>();changingConnection=false;Login("");}},38));
             ShowAuthCard(p,null);
         }
         /// <summary>

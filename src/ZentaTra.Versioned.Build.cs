@@ -24,7 +24,7 @@ namespace ZentaTra
         if (currentGeneration != latencyGeneration || generation != homeGeneration || !IsVisible || WindowState == System.Windows.WindowState.Minimized) return;
         SetLatencyText(label, latency, server);
     }
-    async void RefreshVisibleLatency()
+    async void RefreshHomeLatencies()
     {
         if (!IsVisible || WindowState == System.Windows.WindowState.Minimized || homePings == null) return;
         // Pings run only while a Grid named HomeProtocolLayout is a direct child of root.
