@@ -21,6 +21,7 @@ namespace ZentaTra
         public bool StartMinimized { get; set; }
         public bool CloseToTray { get; set; }
         public string LastServerId { get; set; }
+        public List<string> FavoriteServers { get; set; }
         public Dictionary<string,string> ServerNames { get; set; }
         public string Theme { get; set; }
         public Dictionary<string,string> HomeSortModes { get; set; }
