@@ -1,10 +1,8 @@
 /*
- * Finds IPv4 uplinks on physical adapters, checks each against the Windows route table, and writes
- * a size-capped local diagnostics log. UplinkSnapshotCache shares one load of the adapter list
- * among all callers and drops results made stale by Invalidate. PhysicalUplinks builds that list
- * with ReadFromSystem and then picks an entry with CurrentRoute, which keeps only candidates that
- * GetBestRoute confirms. Diagnostics hides secrets in each message before writing it. It also
- * hashes error chains into short support codes and suppresses repeated messages.
+ * Finds IPv4 uplinks on physical adapters and checks each against the Windows route table.
+ * UplinkSnapshotCache shares one load of the adapter list among all callers and drops results made
+ * stale by Invalidate. PhysicalUplinks builds that list with ReadFromSystem and then picks an entry
+ * with CurrentRoute, which keeps only candidates that GetBestRoute confirms.
  */
 using System;
 using System.Collections.Generic;
@@ -260,101 +258,6 @@ namespace ZentaTra {
             public uint Metric3;
             public uint Metric4;
             public uint Metric5;
-        }
-    }
-
-    /// <summary>
-    /// Every operation swallows its own I/O errors, so logging never throws to the caller.
-    /// </summary>
-    internal static class Diagnostics {
-        private static readonly object Sync = new object();
-        private static readonly Dictionary<string, DateTime> LastWritten = new Dictionary<string, DateTime>();
-        public static readonly string FilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTra", "diagnostics.log");
-        private static readonly string CodePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTra", "last-error-code.txt");
-
-        /// <summary>
-        /// Returns an empty string if the file is missing or cannot be read.
-        /// </summary>
-        public static string LastErrorCode {
-            get {
-                try { return File.Exists(CodePath) ? File.ReadAllText(CodePath, Encoding.UTF8).Trim() : ""; } catch { return ""; }
-            }
-        }
-
-        // Writes the exception chain to the local log and records the single stable support code.
-        public static void Write(string area, Exception error) {
-            // Hashing the redacted text means the same error in the same area always produces the
-            // same code.
-            var details = ErrorDetails(error);
-            var code = ErrorCode(area, details);
-            try {
-                var directory = Path.GetDirectoryName(CodePath); Directory.CreateDirectory(directory);
-                // The code file is overwritten each time, so it keeps only the most recent code.
-                File.WriteAllText(CodePath, code, new UTF8Encoding(false));
-            } catch { }
-            Write(area, "code=" + code + "; " + details);
-        }
-        public static void Write(string area, string message) {
-            try {
-                var directory = Path.GetDirectoryName(FilePath); Directory.CreateDirectory(directory);
-                // Uses local time. Redact also turns line breaks into spaces, so each entry stays
-                // on one line.
-                var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " | " + area + " | " + Redact(message) + Environment.NewLine;
-                lock (Sync) {
-                    // Once the log passes 524288 bytes (512 KiB), it is emptied before appending.
-                    // This happens under the lock so the size check and truncation can't
-                    // interleave with another write.
-                    if (File.Exists(FilePath) && new FileInfo(FilePath).Length > 524288)
-                        File.WriteAllText(FilePath, "", new UTF8Encoding(false));
-                    File.AppendAllText(FilePath, line, new UTF8Encoding(false));
-                }
-            }
-            catch { }
-        }
-
-        public static void WriteRateLimited(string area,string message,TimeSpan interval) {
-            // The key uses the redacted text. Messages that differ only in hidden secrets
-            // therefore count as the same message.
-            var key=area+"|"+Redact(message);
-            DateTime previous;
-            lock(Sync){
-                if(LastWritten.TryGetValue(key,out previous)&&DateTime.UtcNow-previous<interval)return;
-                // The time is recorded before writing, so a failed write still suppresses repeats
-                // for the interval.
-                LastWritten[key]=DateTime.UtcNow;
-            }
-            Write(area,message);
-        }
-        private static string ErrorDetails(Exception error) {
-            var builder = new StringBuilder();
-            Exception current = error;
-            // The post-increment limits the walk to four exceptions: the outer exception plus
-            // three inner ones. Later inner exceptions are dropped.
-            for (int depth = 0; current != null && depth++ < 4; current = current.InnerException) {
-                if (builder.Length > 0) builder.Append(" <- ");
-                builder.Append(current.GetType().Name).Append(": ").Append(current.Message);
-            }
-            return builder.ToString();
-        }
-        private static string ErrorCode(string area, string details) {
-            try {
-                // The code is the first four hash bytes in hex. For example, bytes 1A 2B 3C 4D
-                // give "PV-1A2B3C4D".
-                using (var sha = SHA256.Create()) return "PV-" + BitConverter.ToString(
-                    sha.ComputeHash(Encoding.UTF8.GetBytes((area ?? "") + "|" + Redact(details ?? ""))), 0, 4).Replace("-", "");
-            } catch { return "PV-UNKNOWN"; }
-        }
-        private static string Redact(string value) {
-            // E-mail addresses are replaced first. Bearer values come next, then key=value or
-            // key:value secrets for the listed names, keeping the original key name.
-            value = System.Text.RegularExpressions.Regex.Replace(value ?? "",
-                @"[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,}", "[email]",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            value = System.Text.RegularExpressions.Regex.Replace(value, @"(?i)\bbearer\s+[A-Za-z0-9._~+/-]+=*", "Bearer [hidden]");
-            value = System.Text.RegularExpressions.Regex.Replace(value, @"(?i)(bearer|token|password|privatekey|presharedkey)\s*[:=]\s*[^\s,;]+", "$1=[hidden]");
-            return value.Replace("\r", " ").Replace("\n", " ");
         }
     }
 }

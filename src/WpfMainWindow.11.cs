@@ -23,17 +23,17 @@ namespace ZentaTra
 {
     internal sealed partial class WpfMainWindow : Window
     {
-        private sealed partial class cg
+        private sealed partial class ServerMenuRow
         {
             public async void Server_Select(object sender, RoutedEventArgs e)
             {
-                abn.popup.IsOpen=false;
-                await abn.abe.SelectServer(item);
+                menu.popup.IsOpen=false;
+                await menu.owner.SelectServer(item);
             }
             public void Server_Rename(object sender, RoutedEventArgs e)
             {
-                abn.popup.IsOpen=false;
-                abn.abe.RenameServer(item);
+                menu.popup.IsOpen=false;
+                menu.owner.RenameServer(item);
             }
             public void Server_MouseEnter(object sender, MouseEventArgs e)
             {
@@ -59,21 +59,21 @@ namespace ZentaTra
                 // The counter and a snapshot of latencyGeneration are taken before the await, so a
                 // result arriving late can be recognised as stale.
                 int generation=++measurementGeneration;
-                int startedLatencyGeneration=abn.abe.latencyGeneration;
+                int startedLatencyGeneration=menu.owner.latencyGeneration;
                 latencyText.Text="…";
-                long measured=await abn.abe.MeasureServerLatency(item, false);
+                long measured=await menu.owner.MeasureServerLatency(item, false);
                 // For example, if the popup opens as generation 4 and reopens as 5 before the
                 // first measurement finishes, the first result has 4 != 5 and is dropped, as it is
-                // if the popup closed or abe.latencyGeneration moved on.
-                if(startedLatencyGeneration!=abn.abe.latencyGeneration
-                    ||!abn.popup.IsOpen
+                // if the popup closed or owner.latencyGeneration moved on.
+                if(startedLatencyGeneration!=menu.owner.latencyGeneration
+                    ||!menu.popup.IsOpen
                     ||generation!=measurementGeneration)
                     return;
                 SetLatencyText(latencyText, measured, item);
                 // The selected server's latency label is updated too, but only when this row is
                 // that server and the label exists.
-                if (ReferenceEquals(item, abn.abe.selected) && abn.abe.serverLatencyValue != null)
-                    SetLatencyText(abn.abe.serverLatencyValue, measured, item);
+                if (ReferenceEquals(item, menu.owner.selected) && menu.owner.serverLatencyValue != null)
+                    SetLatencyText(menu.owner.serverLatencyValue, measured, item);
             }
         }
         /// <summary>

@@ -27,9 +27,9 @@ namespace ZentaTra
 sealed partial class WpfMainWindow : Window {
  async Task<string> BuildDiagnosticReport(){var b=new StringBuilder();
   b.AppendLine("ZentaTra — диагностический отчёт");b.AppendLine("Создан: "+DateTimeOffset.Now.ToString("O"));b.AppendLine("Версия приложения: "+System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);b.AppendLine("Windows: "+Environment.OSVersion+"; 64-bit OS: "+Environment.Is64BitOperatingSystem);b.AppendLine("Последний код ошибки: "+(Diagnostics.LastErrorCode==""?"нет":Diagnostics.LastErrorCode));b.AppendLine();
-  // IPv6LeakMode and the tunnel snapshot below are wrapped in Task.Run so they do not block the
+  // The IPv6 state and the tunnel snapshot below are wrapped in Task.Run so they do not block the
   // window while the report is built.
-  b.AppendLine("=== VPN ===");b.AppendLine("Выбранный сервер: "+(selected==null?"нет":Display(selected)));b.AppendLine("IP сервера: "+(selected==null?"нет":V(selected,"server_ip","нет")));b.AppendLine("Статус сервера API: "+(selected==null?"нет":Availability(selected)));b.AppendLine("Раздельное туннелирование: "+split.Enabled+"; режим: "+split.Mode);b.AppendLine("Kill Switch: "+settings.KillSwitch);b.AppendLine("IPv6-защита: "+await Task.Run(()=>IPv6LeakMode()));
+  b.AppendLine("=== VPN ===");b.AppendLine("Выбранный сервер: "+(selected==null?"нет":Display(selected)));b.AppendLine("IP сервера: "+(selected==null?"нет":V(selected,"server_ip","нет")));b.AppendLine("Статус сервера API: "+(selected==null?"нет":Availability(selected)));b.AppendLine("Раздельное туннелирование: "+split.Enabled+"; режим: "+split.Mode);b.AppendLine("Kill Switch: "+settings.KillSwitch);b.AppendLine("IPv6-защита: "+await Task.Run(()=>tunnel.IPv6ProtectionState()));
   var snapshot=await Task.Run(()=>tunnel.Snapshot());
   b.AppendLine("VPN-служба: "+(snapshot.Running?"запущена":"остановлена"));b.AppendLine("Адаптер: "+(snapshot.InterfaceReady?"активен":"не подтверждён"));b.AppendLine("Статистика: "+(snapshot.HasStatistics?"доступна":"недоступна")+"; handshake age: "+snapshot.HandshakeAgeSeconds+"; RX: "+snapshot.RxBytes+"; TX: "+snapshot.TxBytes);
   if(!string.IsNullOrWhiteSpace(snapshot.Error))b.AppendLine("Ошибка статистики: "+snapshot.Error);b.AppendLine();
@@ -48,7 +48,7 @@ sealed partial class WpfMainWindow : Window {
   // Only adapters that are Up and have at least one DNS server are listed; any enumeration error
   // replaces the rest of this section with its message.
   try{foreach(var adapter in NetworkInterface.GetAllNetworkInterfaces().Where(a=>a.OperationalStatus==OperationalStatus.Up)){var dns=adapter.GetIPProperties().DnsAddresses;if(dns.Count>0)b.AppendLine(adapter.Name+": "+string.Join(", ",dns.Select(a=>a.ToString())));}}catch(Exception exception){b.AppendLine("Ошибка чтения DNS: "+exception.Message);}b.AppendLine();
-  b.AppendLine(await Task.Run(()=>DomainAvailability.DiagnosticText()));
+  b.AppendLine(await Task.Run(()=>tunnel.DiagnosticNetworkSummary()));
   b.AppendLine();b.AppendLine("=== ЖУРНАЛ ПРИЛОЖЕНИЯ ===");
   try{b.AppendLine(File.Exists(Diagnostics.FilePath)?File.ReadAllText(Diagnostics.FilePath,Encoding.UTF8):"Журнал пуст.");}catch(Exception exception){b.AppendLine("Не удалось прочитать журнал: "+exception.Message);}return b.ToString();
  }
@@ -57,6 +57,10 @@ sealed partial class WpfMainWindow : Window {
  /// path call ReturnToSessionView, so the loading view does not stay on screen.
  /// </summary>
  async Task SaveDiagnosticReport(){try{var dialog=new SaveFileDialog{Title="Сохранить диагностический отчёт",Filter="Текстовый файл (*.txt)|*.txt",FileName="ZentaTra-diagnostics-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".txt"};if(dialog.ShowDialog(this)!=true)return;Loading("Собираем диагностику…");var report=await BuildDiagnosticReport();File.WriteAllText(dialog.FileName,report,new UTF8Encoding(false));ReturnToSessionView();MessageBox.Show("Отчёт сохранён:\n"+dialog.FileName,"Диагностика",MessageBoxButton.OK,MessageBoxImage.Information);}catch(Exception x){Diagnostics.Write("Save diagnostic report",x);ReturnToSessionView();MessageBox.Show(x.Message,"Диагностика",MessageBoxButton.OK,MessageBoxImage.Error);}}
+ /// <summary>
+ /// Builds the report and writes it to the desktop as UTF-8 without a BOM; returns the saved path.
+ /// </summary>
+ async Task<string> SaveDiagnosticReportToDesktop(){var path=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"ZentaTra-diagnostics-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".txt");File.WriteAllText(path,await BuildDiagnosticReport(),new UTF8Encoding(false));return path;}
  /// <summary>
  /// The generation is captured before the await so a list fetched under an older authorization is
  /// dropped; Home is redrawn only when the window is visible and root holds exactly one child.

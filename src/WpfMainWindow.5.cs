@@ -1,12 +1,11 @@
 /*
  * Drives the main window's connection lifecycle through shared fields: selected, connected,
  * connectionState, changingConnection, reconnecting, tunnelReadyChecks and snapshotFailureCount.
- * Toggle and SelectServer start or stop a tunnel through ConnectSelectedServer. MonitorTunnel
- * reads tunnel snapshots every five seconds and passes failures to RecoverTunnel, which retries
- * servers on a growing delay schedule. The changingConnection and reconnecting flags are the
- * shared guard: each entry point returns early or skips work while either is set, so connection
- * changes do not interleave. The chosen server is saved through RememberServer, and the rest of
- * the code builds the account overlay and the settings rows.
+ * SelectServer stops a running tunnel and connects the chosen server through ConnectAsync, and
+ * TryRestoreRunningVless adopts a VLESS tunnel left running. The changingConnection and
+ * reconnecting flags are the shared guard: each entry point returns early or skips work while
+ * either is set, so connection changes do not interleave. The chosen server is saved through
+ * RememberServer, and the rest of the code builds the account overlay and the settings rows.
  */
 using System;
 using System.Collections.Generic;
@@ -102,24 +101,6 @@ namespace ZentaTra
             try{AppSettingsStore.Save(settings);}catch(Exception ex){Diagnostics.Write("Save last server",ex);}
         }
 
-        private async Task RefreshServerAvailability()
-        {
-            // Skipped when there is no session or a connection change is running, so the server
-            // list is not swapped under a connect or a recovery. A failed request is only logged,
-            // and the previous list and screen stay as they were.
-            if(!sessionReady || changingConnection || reconnecting) return;
-            try
-            {
-                var updated=await Server<List<Dictionary<string,object>>>("availability");
-                ApplyUpdatedServers(updated);
-                Home();
-            }
-            catch(Exception ex)
-            {
-                Diagnostics.Write("Refresh server availability",ex);
-            }
-        }
-
         private bool TryRestoreRunningVless(TunnelSnapshot snapshot)
         {
             // Treats a running, verified VLESS tunnel as this window's connection when its
@@ -163,313 +144,14 @@ namespace ZentaTra
             return true;
         }
 
-        private async Task<bool> ConnectSelectedServer(bool showError=true)
-        {
-            // Steps run in a fixed order: fetch the configuration, start the tunnel, start the
-            // agent, apply DNS. The connected fields are set only after all of them succeed. Any
-            // exception leaves connected false and the state "failed". showError only decides
-            // whether a message box appears, which lets recovery call this silently.
-            if(server==null || selected==null)return false;
-            if(!AccountAccess.AccessActive(selected))
-            {
-                if(showError)MessageBox.Show("Доступ к выбранному серверу истёк.",ProductName);
-                return false;
-            }
-            if(connected){connected=false;}
-            try
-            {
-                var config=await GetServerConfiguration();
-                if(VlessProfile.IsVless(selected))
-                {
-                    // VLESS starts with a null path. Other servers first have their configuration
-                    // turned into a file path on a thread-pool thread, which keeps that work off
-                    // the UI thread.
-                    await tunnel.Start(null,V(selected,"name",""));
-                }
-                else
-                {
-                    string path=await Task.Run(()=>ConfigurationPath(config));
-                    await tunnel.Start(path,V(selected,"name",""));
-                }
-                await tunnelMgr.StartAgent(dnsEncryptedProvider);
-                await ApplyDns();
-                connected = true;
-                connectedSince=DateTime.Now;
-                connectionState="connected";
-                snapshotFailureCount=0;
-                // A value of 10 marks the tunnel as fully ready. The monitor then reports a later
-                // stop as "stopped" rather than "never started", and Toggle colours the delay dot
-                // green only at 10 or above.
-                tunnelReadyChecks=10;
-                // Usage polling and diagnostics reporting each have their own catch, so a failure
-                // in either cannot undo a connection that already succeeded.
-                try{await UsageCapabilitiesPoller.Poll();}catch(Exception ex){Diagnostics.Write("Usage capabilities",ex);}
-                try{await RemoteDiagnostics.ReportAsync("Connected", null, SelectedProtocolLabel()+" verified");}catch(Exception){}
-                Home();
-                return true;
-            }
-            catch(Exception ex)
-            {
-                connected=false;connectionState="failed";
-                if(showError)MessageBox.Show("Не удалось подключить VPN:\n\n"+ex.Message,ProductName);
-                return false;
-            }
-        }
-
-        private async Task MonitorTunnel()
-        {
-            // The loop runs while the session lasts. Its five-second pause is made of one-second
-            // waits that check sessionReady, so logout ends the loop within about a second.
-            while(sessionReady)
-            {
-                try
-                {
-                    // Without a connection change in progress, the snapshot drives the state.
-                    // During a change, only a connected session is checked, and a bad snapshot
-                    // just raises the failure count.
-                    bool operationInProgress=changingConnection || reconnecting;
-                    if(!operationInProgress)
-                    {
-                        var snapshot=await TunnelManager.Snapshot();
-                        if(TryRestoreRunningVless(snapshot)) Home();
-                        if(connected)
-                        {
-                            // While connected, each running snapshot adds one to readiness, up to
-                            // 10. A stop with readiness still 0 is reported as a tunnel that never
-                            // started; any other stop is reported as a stopped tunnel.
-                            if(snapshot.Running) {snapshotFailureCount=0;if(tunnelReadyChecks<10)tunnelReadyChecks++;connectionState="connected";}
-                            else if(tunnelReadyChecks==0) RecoverTunnel("Туннель не стартовал после ожидания",snapshot);
-                            else RecoverTunnel("Туннель остановился",snapshot);
-                        }
-                        else if(snapshot.Running)
-                        {
-                            // A tunnel running while the window is disconnected is handled in two
-                            // ways. At readiness 10 it is passed to recovery. Below 10 the counter
-                            // advances and the tunnel is stopped, with changingConnection held so
-                            // other entry points stay out. A tunnel that keeps reappearing reaches
-                            // 10 after enough passes.
-                            snapshotFailureCount=0;
-                            if(tunnelReadyChecks==10) RecoverTunnel("Обнаружен чужой туннель zentatra0",snapshot);
-                            else if(tunnelReadyChecks<10) {tunnelReadyChecks++;changingConnection=true;try{await tunnel.Stop();}catch(Exception ex){Diagnostics.Write("Clear startup race",ex);}finally{changingConnection=false;}}
-                        }
-                        else if(connectionState=="reconnecting")
-                        {
-                            // The state says reconnecting, but nothing is connected or running, so
-                            // recovery is started again.
-                            RecoverTunnel("Туннель остановился",snapshot);
-                        }
-                    }
-                    else if(connected)
-                    {
-                        var snapshot=await TunnelManager.Snapshot();
-                        // The tunnel counts as suspect when it reports a fault, is not running,
-                        // or, for non-VLESS, runs under a service name other than the current
-                        // tunnel's. Setting the count to 2 means one failed snapshot after the
-                        // change ends reaches the threshold of 3.
-                        if(snapshot.Fault!="" || !snapshot.Running || (!snapshot.IsVless && !string.Equals(snapshot.ServiceName,tunnel.CurrentTunnelName,StringComparison.OrdinalIgnoreCase)))
-                            snapshotFailureCount=2;
-                        else if(snapshot.IsVless) Diagnostics.Write("VLESS metrics",new Exception(snapshot.ProcessCpuPercent+"/"+snapshot.NativeSocksCpuPercent+"/"+snapshot.XrayCpuPercent+"/"+snapshot.SystemCpuPercent+"/"+snapshot.ProcessPrivateBytes+"/"+snapshot.NativeSocksPrivateBytes+"/"+snapshot.XrayPrivateBytes));
-                    }
-                }
-                catch(Exception)
-                {
-                    // Snapshot errors count only for a connected session outside a connection
-                    // change. The third error without a running snapshot in between starts
-                    // recovery, because every running snapshot resets the count to 0.
-                    if(connected && !(changingConnection || reconnecting))
-                    {
-                        snapshotFailureCount++;
-                        if(snapshotFailureCount>=3) RecoverTunnel("Контроль туннеля потерян",null);
-                    }
-                }
-                for(int i=0;i<5 && sessionReady;i++) await Task.Delay(1000);
-            }
-        }
-
-        private async Task RecoverTunnel(string reason,TunnelSnapshot snapshot)
-        {
-            if(!sessionReady || changingConnection || reconnecting) return;
-            reconnecting=true;connected=false;connectionState=sessionReady?"reconnecting":"disconnected";
-            // Candidates are the selected server first, then every other account server, with
-            // duplicate ids removed.
-            List<Dictionary<string,object>> candidates=new List<Dictionary<string,object>>();
-            if(selected!=null) candidates.Add(selected);
-            foreach(var candidate in AllAccountServers())
-            {
-                if(candidates.All(x=>V(x,"id","")!=V(candidate,"id",""))) candidates.Add(candidate);
-            }
-            // Before any retry, a non-empty access message from any candidate ends recovery. That
-            // server becomes selected and remembered, the tunnel is stopped, the state becomes
-            // "failed" and the message is shown.
-            foreach(var candidate in candidates)
-            {
-                string message=AccountAccess.AccessMessage(candidate);
-                if(message!="")
-                {
-                    selected=candidate;
-                    RememberServer(candidate);
-                    try{await tunnel.Stop();}catch(Exception ex){Diagnostics.Write("Recovery cleanup",ex);}
-                    reconnecting=false;
-                    connected=false;
-                    connectedSince=null;
-                    connectionState="failed";
-                    Home();
-                    MessageBox.Show(message,ProductName);
-                    return;
-                }
-            }
-            // The six attempts wait 0, 1, 3, 6, 10 and 15 seconds before connecting, about 35
-            // seconds of waiting in total.
-            var delays=new[]{0,1,3,6,10,15};
-            for(int attempt=1;attempt<=delays.Length && sessionReady;attempt++)
-            {
-                selected=candidates.FirstOrDefault(x=>string.Equals(V(x,"country_code",""),V(selected,"country_code",""),StringComparison.OrdinalIgnoreCase)) ?? selected ?? candidates.FirstOrDefault();
-                // Attempt n uses the candidate at index (n-1) modulo the candidate count unless
-                // that server is already selected. With candidates A, B, C, attempts 1 to 3 try A,
-                // B, C.
-                if(candidates.Count>0 && !string.Equals(V(selected,"id",""),V(candidates[(attempt-1)%candidates.Count],"id",""),StringComparison.OrdinalIgnoreCase))
-                    selected=candidates[(attempt-1)%candidates.Count];
-                // On the fourth attempt, with more than one candidate, the pick moves one further.
-                // With A, B, C the six attempts try A, B, C, B, B, C; with A, B they try A, B, A,
-                // A, A, B.
-                if(attempt==4 && candidates.Count>1)
-                {
-                    int next=(candidates.FindIndex(x=>V(x,"id","")==V(selected,"id",""))+1)%candidates.Count;
-                    selected=candidates[next];
-                }
-                Home();
-                if(delays[attempt-1]>0) await Task.Delay(delays[attempt-1]*1000);
-                // Connects without a message box, so failed attempts stay silent until the final
-                // report. A success returns at once.
-                if(await ConnectSelectedServer(false)) return;
-            }
-            // Only these two exact reasons stop the tunnel before the report. For any other reason
-            // the tunnel is left as the last connect attempt left it.
-            bool terminalStop=reason=="UAPI пользователь удалён" || reason=="UAPI пользователь заблокирован";
-            string failedReason=reason+".";
-            // The extra message text depends on the cause: a terminal reason, a session that ended
-            // during the retries, or, in every other case, the device-limit text.
-            if(terminalStop) failedReason+="\n\nVPN остановлен. Проверьте аккаунт и сервер, затем подключитесь вручную.";
-            else if(!sessionReady) failedReason+="\n\nСеанс аккаунта был завершён до окончания переподключения.";
-            else failedReason+="\n\nВо всех доступных точках используется ограничение устройства.";
-            if(terminalStop)
-            {
-                try{await tunnel.Stop();}catch(Exception ex){Diagnostics.Write("Final recovery cleanup",ex);}
-            }
-            reconnecting=false;
-            connected=false;connectedSince=null;
-            connectionState="failed";
-            Home();
-            MessageBox.Show(failedReason,ProductName);
-        }
-
-        private async Task Toggle()
-        {
-            // Connects when disconnected and disconnects when connected. It is ignored while
-            // another change is running. The button stays disabled until the finally block.
-            if(changingConnection || reconnecting)return;
-            // The status text and delay dot are repainted right away, before Home rebuilds the
-            // screen, so the click gives feedback at once.
-            var panel=(Grid)Content;var status=(TextBlock)FindName("connectedSinceText");
-            if(status!=null)
-            {
-                string recentWarning=tunnel==null ? "" : tunnel.LastRecoveryWarning ?? "";
-                status.Text=connected ? "Статус: Подключено" : connectionState=="reconnecting" ? ((!string.IsNullOrWhiteSpace(tunnel.LastRecoveryWarning) ? tunnel.LastRecoveryWarning : "")!="" ? tunnel.LastRecoveryWarning : "Переключение сервера...") : (recentWarning!="" ? recentWarning : "Статус: Не подключено");
-            }
-            button.IsEnabled=false;
-            var connectStatusBrush=connected ? Mint : (connectionState=="reconnecting" || changingConnection) ? B("#FFC857") : B("#7E8DA4");
-            var delayBrush=(connected && tunnelReadyChecks>=10) ? B("#1E9E84") : B("#21344D");
-            // The dot and its text are found by grid position, row 2 in columns 0 and 1. The home
-            // layout must keep them there for these lookups to work.
-            var connectDelayDot=FindVisualDescendant<Ellipse>(panel,delegate(Ellipse candidate){return System.Windows.Controls.Grid.GetRow(candidate)==2 && System.Windows.Controls.Grid.GetColumn(candidate)==0;});
-            var connectDelayText=FindVisualDescendant<TextBlock>(panel,delegate(TextBlock candidate){return System.Windows.Controls.Grid.GetRow(candidate)==2 && System.Windows.Controls.Grid.GetColumn(candidate)==1;});
-            if(connectDelayDot!=null)connectDelayDot.Fill=delayBrush;
-            if(connectDelayText!=null)connectDelayText.Foreground=connectStatusBrush;
-            bool previous=connected;
-            changingConnection=true;
-            try
-            {
-                if(!connected)
-                {
-                    // A click after a failed or interrupted connection counts as a required
-                    // reconnect. ConnectSelectedServer then shows no message of its own, and any
-                    // error is logged and shown as the timeout message.
-                    connectionState=(connectionState=="reconnecting" || connectionState=="failed") ? "reconnecting" : "connecting";
-                    Home();
-                    // Home replaces the window content, so the panel, dot and text are looked up
-                    // again in the new tree.
-                    panel=(Grid)Content;
-                    color=panel.Background as SolidColorBrush ?? color;
-                    connectStatusBrush=connected ? Mint : (connectionState=="reconnecting" || changingConnection) ? B("#FFC857") : B("#7E8DA4");
-                    delayBrush=(connected && tunnelReadyChecks>=10) ? B("#1E9E84") : B("#21344D");
-                    connectDelayDot=FindVisualDescendant<Ellipse>(panel,delegate(Ellipse candidate){return System.Windows.Controls.Grid.GetRow(candidate)==2 && System.Windows.Controls.Grid.GetColumn(candidate)==0;});
-                    connectDelayText=FindVisualDescendant<TextBlock>(panel,delegate(TextBlock candidate){return System.Windows.Controls.Grid.GetRow(candidate)==2 && System.Windows.Controls.Grid.GetColumn(candidate)==1;});
-                    if(connectDelayDot!=null)connectDelayDot.Fill=delayBrush;
-                    if(connectDelayText!=null)connectDelayText.Foreground=connectStatusBrush;
-                    bool connectionRequired=connectionState=="reconnecting" || connectionState=="failed";
-                    try
-                    {
-                        var connectTask=ConnectSelectedServer(!connectionRequired);
-                        // The connect attempt races a delay of pingTimeoutMilliseconds. If the
-                        // delay finishes first, or its token is cancelled, a timeout is thrown.
-                        // The connect task is not cancelled and can still finish later.
-                        if(await Task.WhenAny(connectTask,Task.Delay(pingTimeoutMilliseconds,tunnelCts.Token))!=connectTask)
-                            throw new Exception("Таймаут. Сервер не выходит на связь");
-                    }
-                    catch(Exception ex)
-                    {
-                        if(connectionRequired)
-                        {
-                            connected=false;
-                            connectedSince=null;
-                            Diagnostics.Write("Automatic connect",ex);
-                            MessageBox.Show("Таймаут. Сервер не выходит на связь",ProductName);
-                        }
-                        else
-                        {
-                            connectionState="disconnected";Home();MessageBox.Show(ex.Message,ProductName);
-                        }
-                    }
-                    // The return runs the finally block, so the flag and button are restored on
-                    // the connect path too.
-                    return;
-                }
-                try
-                {
-                    // The state is set to "disconnecting" before the stop so the screen shows it.
-                    // Stopping the agent, applying DNS and the two reports are best-effort steps
-                    // after the tunnel is down. If the stop throws, the previous connected flag
-                    // and state are restored.
-                    connected=false;connectionState="disconnecting";Home();
-                    await tunnel.Stop();connectionState="disconnected";connectedSince=null;snapshotFailureCount=0;
-                    try{await tunnelMgr.StopAgent();await ApplyDns();}catch(Exception ex){Diagnostics.Write("Native disconnect cleanup",ex);}
-                    try{await RemoteDiagnostics.ReportAsync("Disconnected");}catch(Exception){}
-                    try{await DeviceUsage.ReportAsync("disconnected");}catch(Exception){}
-                    Home();
-                }
-                catch(Exception ex){connected=previous;connectionState=previous?"connected":"disconnected";Home();MessageBox.Show(ex.Message,ProductName);}
-            }
-            finally
-            {
-                changingConnection=false;
-                button.IsEnabled=true;
-            }
-        }
-
         private async Task LogoutSession()
         {
-            // Usage display and the device report run first, while the session still exists. Next
-            // the tunnel and agent stop if connected. Then all session state is cleared;
-            // sessionReady=false also ends the MonitorTunnel loop.
-            try{await new UsageCapabilitiesClient().DisableShowUsageAsync(settings);}catch(Exception ex){Diagnostics.Write("Disable show usage",ex);}
-            try{await DeviceUsage.ReportAsync("disconnected");}catch(Exception){}
-            if(connected){try{await tunnel.Stop();await tunnelMgr.StopAgent();}catch(Exception){}}
+            // The tunnel stops first if connected. Then all session state is cleared, the session
+            // is revoked and the stored credentials are removed.
+            if(connected){try{await Task.Run(()=>tunnel.Disconnect());}catch(Exception){}}
             sessionReady=false;servers=new List<Dictionary<string,object>>();selected=null;changingConnection=false;reconnecting=false;
-            try{server.Dispose();}catch(Exception ex){Diagnostics.Write("Dispose logout server client",ex);}
-            // A new client replaces the disposed one, so the next login does not use the disposed
-            // instance.
-            server=new ControlClient();
-            ClearStoredControlToken();
+            try{await api.Logout();}catch(Exception ex){Diagnostics.Write("Logout",ex);}
+            SecureStore.Clear();
             Login();
         }
 
@@ -490,14 +172,13 @@ namespace ZentaTra
                 // server list is shown again. Any current connection keeps running.
                 if(!AccountAccess.AccessActive(value))
                 {
-                    MessageBox.Show(AccountAccess.AccessMessage(value),ProductName);
-                    Servers();
+                    MessageBox.Show(VlessProfile.IsVless(value)?"Подписка VLESS неактивна или истекла.":"Срок ключа истёк или доступ приостановлен. Обновите список и продлите ключ на сайте.","ZentaTra");
+                    RefreshServers();
                     return;
                 }
                 if(switchConnection)
                 {
-                    await tunnel.Stop();
-                    try{await tunnelMgr.StopAgent();}catch(Exception ex){Diagnostics.Write("Switch native cleanup",ex);}
+                    await Task.Run(()=>tunnel.Disconnect());
                     connected=false;
                     connectedSince=null;
                     connectionState="disconnected";
@@ -508,7 +189,7 @@ namespace ZentaTra
                 Home();
                 // The error box appears only when switching; a choice made while disconnected
                 // connects without a message.
-                bool started=await ConnectSelectedServer(switchConnection);
+                bool started=await ConnectAsync(switchConnection);
                 if(switchConnection && !started)
                 {
                     selected=value;
@@ -523,7 +204,7 @@ namespace ZentaTra
                 connectedSince=null;
                 connectionState="disconnected";
                 Home();
-                MessageBox.Show("Не удалось переключить сервер:\n\n"+ex.Message,ProductName);
+                MessageBox.Show("Не удалось переключить сервер:\n\n"+ex.Message,"ZentaTra");
             }
             finally
             {
@@ -535,11 +216,11 @@ namespace ZentaTra
         {
             Home();
             // The account overlay shows the size of the current server list. Its button runs
-            // LogoutSession, which returns to the login screen.
+            // Logout, which returns to the login screen.
             var overlay=Overlay("Аккаунт",350);var card=(StackPanel)overlay.Tag;
             card.Children.Add(T("ZentaTra Pro",24,Text,System.Windows.FontWeights.Bold));
             card.Children.Add(T("Серверов в аккаунте: "+servers.Count,14,Muted));
-            var exit=Btn("Выйти из аккаунта",Card2,async delegate{await LogoutSession();},46);exit.Margin=new Thickness(0,24,0,0);
+            var exit=Btn("Выйти из аккаунта",Card2,async delegate{await Logout();},46);exit.Margin=new Thickness(0,24,0,0);
             card.Children.Add(exit);
         }
         private static ControlTemplate ToggleTemplate(bool subdued=false)

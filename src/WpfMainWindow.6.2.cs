@@ -9,23 +9,6 @@ namespace ZentaTra
 {
     internal sealed partial class WpfMainWindow : Window
     {
-        async Task RefreshServerAvailability() {
-            // Skipped while a connect, disconnect or recovery is in progress so the selected
-            // server is not replaced underneath it.
-            if (servers.Count == 0 || changingConnection || reconnecting) return;
-            try {
-                string selectedId = selected == null ? "" : V(selected, "id", "");
-                servers = await api.Servers();
-                // Keeps the same server selected by id after the list is reloaded; falls back to
-                // the first server if it disappeared, or null if the list is now empty.
-                selected = servers.FirstOrDefault(x => V(x, "id", "") == selectedId) ?? servers.FirstOrDefault();
-                RememberServer(selected);
-                // Redraws only when the home view is the sole child, so an open sub-page is not
-                // replaced.
-                if (IsVisible && root.Children.Count == 1) Home();
-            } catch (Exception ex) { Diagnostics.Write("Server availability refresh", ex); }
-        }
-
         async Task ToggleVpn() {
             // Re-entry guard: a second click while a toggle is running is ignored; finally always
             // releases it.
@@ -42,7 +25,7 @@ namespace ZentaTra
                     // Asks for confirmation only when monitoring marks the server unavailable;
                     // declining redraws and leaves without connecting.
                     if (Availability(selected) == "unavailable" && MessageBox.Show("Мониторинг сообщает, что выбранный сервер временно недоступен.\n\nПопробовать подключиться к нему всё равно?", "Сервер недоступен", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) { Home(); return; }
-                    await ConnectSelectedServer(true);
+                    await ConnectAsync(true);
                     Home();
                 }
             } finally { changingConnection = false; }
@@ -57,18 +40,18 @@ namespace ZentaTra
             Diagnostics.Write("Tunnel connect", "server=" + Display(candidate) + "; kill_switch=" + settings.KillSwitch + "; split=" + split.Enabled + "; split_mode=" + split.Mode);
             if (IsVisible) Home();
             try {
-                string config = await ConfigurationFor(candidate);
+                string config = await ConfigurationFor(candidate, true);
                 // Split tunnel is applied before the kill switch, which receives the split
                 // settings so its rules can account for them.
                 config = SplitTunnel.Apply(config, split, V(candidate, "server_ip", ""));
                 config = KillSwitchPolicy.Apply(config, settings.KillSwitch, split);
                 lastConfig = config;
-                await Task.Run(() => tunnel.Connect(TunnelName(candidate), config));
+                await Task.Run(() => tunnel.Connect(config));
                 // Connected is declared as soon as the service starts; handshake confirmation is
                 // left to MonitorTunnel.
                 connected = true; connectedSince = DateTime.Now; connectionState = "connected"; snapshotFailureCount = 0; tunnelReadyChecks = 0; RememberServer(candidate);
                 Diagnostics.Write("Tunnel ready", "server=" + Display(candidate) + "; source=service-running; handshake_monitoring=background");
-                RunPostConnectCheck(candidate);
+                RunVerification(candidate);
                 return true;
             } catch (Exception ex) {
                 // On failure all connection state is cleared and a best-effort disconnect removes
@@ -87,7 +70,7 @@ namespace ZentaTra
             if (!connected || changingConnection || reconnecting || monitoring || selected == null) return;
             monitoring = true;
             try {
-                TunnelSnapshot snapshot = await Task.Run(() => Status());
+                TunnelSnapshot snapshot = await Task.Run(() => tunnel.Snapshot());
                 // A stopped service is the only condition that triggers recovery; missing
                 // statistics just count failures.
                 if (!snapshot.Running) {
@@ -145,7 +128,7 @@ namespace ZentaTra
             connectionState = "reconnecting";
             string recoveryStart = "reason=" + reason + "; server=" + Display(selected) + "; service=" + (snapshot != null && snapshot.Running) + "; handshake_age=" + (snapshot == null ? -1 : snapshot.HandshakeAgeSeconds) + "; rx=" + (snapshot == null ? -1 : snapshot.RxBytes) + "; tx=" + (snapshot == null ? -1 : snapshot.TxBytes) + "; kill_switch=" + settings.KillSwitch + "; split=" + split.Enabled + "; split_mode=" + split.Mode;
             Diagnostics.Write("Tunnel recovery started", recoveryStart);
-            Diagnostics.Write("Network routes before recovery", await Task.Run(() => RouteDiagnostics()));
+            Diagnostics.Write("Network routes before recovery", await Task.Run(() => tunnel.NetworkSummary()));
             if (IsVisible) Home();
             tray.ShowBalloonTip(2500, "ZentaTra", "VPN-соединение потеряно. Переподключаемся к выбранному серверу…", WF.ToolTipIcon.Warning);
             try {
@@ -154,17 +137,17 @@ namespace ZentaTra
                 // Short pause between stopping and starting the tunnel before the reconnect
                 // attempt.
                 await Task.Delay(900);
-                if (await ConnectSelectedServer(false)) {
+                if (await ConnectAsync(false)) {
                     Diagnostics.Write("Tunnel recovery complete", "server=" + Display(selected));
                     tray.ShowBalloonTip(2200, "ZentaTra", "Защищённое соединение восстановлено.", WF.ToolTipIcon.Info);
                     if (IsVisible) Home();
                 } else {
-                    // ConnectSelectedServer already tries to disconnect on failure; this second
+                    // ConnectAsync already tries to disconnect on failure; this second
                     // stop runs on a worker thread and logs its error, so the route dump below
                     // reflects the state after cleanup.
                     try { await Task.Run(() => tunnel.Disconnect()); } catch (Exception ex) { Diagnostics.Write("Tunnel recovery cleanup", ex); }
                     connected = false; connectedSince = null; lastConfig = null; connectionState = "error";
-                    Diagnostics.Write("Network routes after cleanup", await Task.Run(() => RouteDiagnostics()));
+                    Diagnostics.Write("Network routes after cleanup", await Task.Run(() => tunnel.NetworkSummary()));
                     Diagnostics.Write("Tunnel recovery failed", "VPN stopped; regular network access restored when Windows released tunnel rules");
                     tray.ShowBalloonTip(3500, "ZentaTra", "VPN отключён: восстановить соединение не удалось.", WF.ToolTipIcon.Error);
                     if (IsVisible) {

@@ -25,7 +25,7 @@ namespace ZentaTra {
         // Reading the tunnel snapshot runs off the UI thread; unlike the DNS and account checks it
         // has no catch of its own, so a failure here skips the remaining checks and the message
         // box, and only the finally block runs.
-        snap=await System.Threading.Tasks.Task.Run(()=>ReadTunnelSnapshot());
+        snap=await System.Threading.Tasks.Task.Run(()=>tunnel.Snapshot());
         result.Add("VPN-служба: "+(snap.Running?"запущена":"остановлена"));
         if(snap.Running)result.Add("Состояние туннеля: "+(snap.HasStatistics?(snap.HandshakeAgeSeconds>=0?"рукопожатие "+snap.HandshakeAgeSeconds+" сек. назад":"служба работает; статистика рукопожатия ещё не получена"):"служба работает; статистика недоступна"));
         reachable=await InternetIsReachable();result.Add("Интернет: "+(reachable?"доступен":"нет ответа от проверочных узлов"));
@@ -33,7 +33,7 @@ namespace ZentaTra {
         // both waits.
         ipv4=await ExternalAddress("https://v4.ident.me");ipv6=await ExternalAddress("https://v6.ident.me");
         result.Add("Внешний IPv4: "+(ipv4==""?"не определён":ipv4));result.Add("Внешний IPv6: "+(ipv6==""?"заблокирован или недоступен":ipv6));
-        protection=await System.Threading.Tasks.Task.Run(()=>DescribeIPv6Protection());result.Add("Защита IPv6: "+protection);
+        protection=await System.Threading.Tasks.Task.Run(()=>tunnel.IPv6ProtectionState());result.Add("Защита IPv6: "+protection);
         // A reachable external IPv6 address counts as a possible leak only when the last
         // configuration does not route all IPv6 through the tunnel; ipv6 is compared with ""
         // because ExternalAddress reports no address that way.
@@ -57,7 +57,7 @@ namespace ZentaTra {
             button.IsEnabled=false;button.Content="Восстанавливаем…";
             Diagnostics.Write("Manual network repair started","connected="+connected+"; kill_switch="+settings.KillSwitch+"; split="+split.Enabled+"; split_mode="+split.Mode);
             try{
-                var result=await System.Threading.Tasks.Task.Run(()=>RepairNetwork());
+                var result=await System.Threading.Tasks.Task.Run(()=>tunnel.RepairNetwork());
                 // The tunnel is treated as down as soon as RepairNetwork returns, before internet
                 // reach is known, so the state matches the stopped service even when the later
                 // check fails.

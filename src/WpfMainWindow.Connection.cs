@@ -3,7 +3,7 @@
  * configuration on one of two paths, passes it to tunnel.Connect and records the new state; on any
  * failure a snapshot decides whether the kill switch block stays or the tunnel is disconnected.
  * MonitorTunnelAsync reads a snapshot on each call and moves connectionState among blocked,
- * waiting, warning and connected, or calls RecoverTunnel when the service has stopped. Both share
+ * waiting, warning and connected, or starts recovery when the service has stopped. Both share
  * selected, connected, connectionState and the counters, and connectionGeneration lets a monitor
  * pass that started before a new connect drop its stale result.
  */
@@ -52,7 +52,7 @@ namespace ZentaTra
                     // The non-blank V(x, "server_ip") value of every account server goes into
                     // Build, together with the split and kill switch settings.
                     configuration = VlessProfile.Build(profile, split, settings.KillSwitch, candidate,
-                        AllAccountServers().Select(x => V(x, "server_ip")).Where(x => !string.IsNullOrWhiteSpace(x)));
+                        AllAccountServers().Select(x => V(x, "server_ip", "")).Where(x => !string.IsNullOrWhiteSpace(x)));
                 }
                 else
                 {
@@ -61,10 +61,10 @@ namespace ZentaTra
                     // A fresh settings object is handed to the worker thread, so later changes to
                     // split's Enabled or Mode cannot reach it mid-run.
                     var settingsCopy = new SplitTunnelSettings { Enabled = split.Enabled, Mode = split.Mode, Entries = split.Entries };
-                    var endpoint = V(candidate, "server_ip");
+                    var endpoint = V(candidate, "server_ip", "");
                     // Split tunnelling runs off the UI thread and is applied first; the kill
                     // switch policy is then applied to its output.
-                    configuration = await Task.Run(() => ApplySplitTunnel(original, settingsCopy, endpoint));
+                    configuration = await Task.Run(() => SplitTunnel.Apply(original, settingsCopy, endpoint));
                     configuration = KillSwitchPolicy.Apply(configuration, settings.KillSwitch, settingsCopy);
                 }
                 // lastConfig is set before the service starts; if tunnel.Connect throws, the
@@ -86,14 +86,14 @@ namespace ZentaTra
                 RememberServer(candidate);
                 Diagnostics.Write("Tunnel ready", "server=" + Display(candidate) + "; service_ms=" + total.ElapsedMilliseconds + "; source="
                     + (VlessProfile.IsVless(candidate) ? "verified-exit+connection-id" : "service-running") + "; handshake_monitoring=background");
-                RunPostConnectCheck(candidate);
+                RunVerification(candidate);
                 return true;
             }
             catch (Exception ex)
             {
                 failure = ex;
             }
-            TunnelSnapshot snap = await Task.Run(() => GetSnapshot());
+            TunnelSnapshot snap = await Task.Run(() => tunnel.Snapshot());
             // While the guard holds, connected stays true so the monitor keeps running, and the
             // state shows blocked instead of error.
             connected = snap.GuardActive;
@@ -119,7 +119,7 @@ namespace ZentaTra
             var candidate = selected;
             try
             {
-                TunnelSnapshot snap = await Task.Run(() => GetSnapshot());
+                TunnelSnapshot snap = await Task.Run(() => tunnel.Snapshot());
                 // Stops without changing anything if a connect, disconnect or server switch
                 // happened while the snapshot was read.
                 if (!connected || changingConnection || reconnecting || generation != connectionGeneration
@@ -139,14 +139,14 @@ namespace ZentaTra
                 else if (!snap.Running)
                 {
                     tunnelReadyChecks = 0;
-                    await RecoverTunnel("VPN-служба остановлена", snap);
+                    await ImmediatelyRestoreInterruptedProtection("VPN-служба остановлена", snap);
                 }
                 else if (snap.IsVless && snap.HealthState == "degraded")
                 {
                     if (connectionState != "warning") { connectionState = "warning"; if (IsVisible) RefreshHomeConnectionStatus(); }
                 }
                 else if (snap.IsVless && (!snap.VerifiedReady
-                    || !string.Equals(snap.EndpointIP, V(selected, "server_ip"), StringComparison.Ordinal)))
+                    || !string.Equals(snap.EndpointIP, V(selected, "server_ip", ""), StringComparison.Ordinal)))
                 {
                     // A VLESS connection whose snapshot is not verified ready, or whose EndpointIP
                     // differs from V(selected, "server_ip"), is held at waiting and logged once.
@@ -212,6 +212,18 @@ namespace ZentaTra
             }
             catch (Exception ex) { Diagnostics.Write("Tunnel monitor", ex); }
             finally { monitoring = false; }
+        }
+
+        /// <summary>
+        /// One status timer tick: elapsed time and visible latency on every call, the tunnel monitor
+        /// every third call, home latencies every thirtieth and server availability every sixtieth.
+        /// </summary>
+        private async Task RefreshStatusAsync()
+        {
+            UpdateElapsed(); RefreshVisibleLatency(); monitorTick++;
+            if (monitorTick % 30 == 0) RefreshHomeLatencies();
+            if (monitorTick % 3 == 0) await MonitorTunnelAsync();
+            if (monitorTick % 60 == 0) await RefreshServerAvailability();
         }
     }
 }
