@@ -61,20 +61,25 @@ namespace ZentaTra
                 // When not connected, only the view is redrawn and the new server's configuration
                 // is prepared ahead of a later connect.
                 Home();
-                WarmConfiguration(selected);
+                RefreshProtocolLabel(selected);
             }
+        }
+
+        CheckBox Switch(string label, bool value)
+        {
+            return new CheckBox { Content = label, IsChecked = value, Foreground = Text, Margin = new Thickness(0, 0, 0, 12) };
         }
 
         void Settings()
         {
-            ContentPanel("Настройки");
+            var stage = (StackPanel)Overlay("Настройки", 690, true).Tag;
             var c = new StackPanel();
             var autoConnect = Switch("Подключаться при запуске приложения", settings.AutoConnect);
             var killSwitch = Switch("Kill switch: оставлять интернет выключенным, пока VPN не готов", settings.KillSwitch);
             var autoStart = Switch("Запускать ZentaTra при входе Windows", settings.AutoStart);
             var startMinimized = Switch("При автозапуске открывать приложение в трее", settings.StartMinimized);
             var closeToTray = Switch("При закрытии окна оставлять приложение в трее", settings.CloseToTray);
-            var save = Button("Сохранить", async(s,e) =>
+            var save = Btn("Сохранить", Mint, async(s,e) =>
             {
                 try
                 {
@@ -97,7 +102,7 @@ namespace ZentaTra
                 catch(Exception ex) { MessageBox.Show(ex.Message); }
             });
             foreach (Control x in new Control[] { autoConnect, killSwitch, autoStart, startMinimized, closeToTray, save }) c.Children.Add(x);
-            stage.Children.Add(Card(c));
+            stage.Children.Add(Box(c, Card, new CornerRadius(18), new Thickness(16)));
         }
 
         async void Refresh()
@@ -144,7 +149,7 @@ namespace ZentaTra
 
         async void RestoreInternet(Button button)
         {
-            await RepairInternet(button);
+            await RepairNetworkButton(button);
         }
 
         async void SaveDiagnostics()

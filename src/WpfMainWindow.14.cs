@@ -45,7 +45,7 @@ namespace ZentaTra
             }
         }
 
-        private async void SaveSettingsAndRestart(object s, RoutedEventArgs e)
+        private async void SaveSettingsAndRestart(CheckBox autoConnect, CheckBox killSwitch, CheckBox autoStart, CheckBox startMinimized, CheckBox closeToTray)
         {
             // The flag is set before any await, so a second click during a save or restart hits
             // this guard instead of starting a parallel change.
@@ -130,7 +130,7 @@ namespace ZentaTra
 
         private async void LogoutAndOpenSignIn(object s, RoutedEventArgs e)
         {
-            await LogoutSession();
+            await Logout();
         }
 
         private async void TestConnection(object s, RoutedEventArgs e)
@@ -138,14 +138,14 @@ namespace ZentaTra
             // The sender must be a Button, or the cast throws InvalidCastException before the test
             // starts.
             var button = (Button)s;
-            await RunConnectionTest(button);
+            await TestConnection(button);
         }
 
         private async void RepairConnection(object s, RoutedEventArgs e)
         {
             // As with TestConnection, the sender must be a Button.
             var button = (Button)s;
-            await RepairInternet(button);
+            await RepairNetworkButton(button);
         }
     }
 }

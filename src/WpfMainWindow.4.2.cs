@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace ZentaTra {
  internal sealed partial class WpfMainWindow : Window {
@@ -16,9 +17,9 @@ namespace ZentaTra {
      var text="Доступна версия "+m.version+".\n\n"+(m.notes??"")+"\n\nСкачать и установить обновление?";
      if(MessageBox.Show(text,"Обновление ZentaTra",MessageBoxButton.YesNo,MessageBoxImage.Information)!=MessageBoxResult.Yes)return;
      Loading("Скачиваем и проверяем обновление…"); var installer=await UpdateManager.DownloadAsync(m);
-     // An active tunnel is torn down on the server before the installer starts, and the local
+     // An active tunnel is stopped before the installer starts, and the local
      // state is reset so nothing treats the session as still live during shutdown.
-     if(connected){await System.Threading.Tasks.Task.Run(()=>api.Post("disconnect",new{deviceId=deviceId}));connected=false;connectedSince=null;connectionState="disconnected";}
+     if(connected){await System.Threading.Tasks.Task.Run(()=>tunnel.Disconnect());connected=false;connectedSince=null;connectionState="disconnected";}
      // allowExit is set and the tray icon hidden before Shutdown so the window lets the app close
      // and no tray icon is left behind while the installer runs.
      UpdateManager.StartInstaller(installer); allowExit=true;tray.Visible=false;Application.Current.Shutdown();
@@ -37,7 +38,7 @@ namespace ZentaTra {
     // Auto-connect is skipped when the chosen server reports "unavailable". In that case the home
     // screen is shown instead and a tray balloon explains why.
     if(settings.AutoConnect && selected!=null && Availability(selected)!="unavailable") await Toggle();
-    else { Home(); WarmConfiguration(selected); if(settings.AutoConnect && selected!=null && Availability(selected)=="unavailable") tray.ShowBalloonTip(3000,"ZentaTra","Автоподключение пропущено: выбранный сервер временно недоступен.",System.Windows.Forms.ToolTipIcon.Warning);}
+    else { Home(); RefreshProtocolLabel(selected); if(settings.AutoConnect && selected!=null && Availability(selected)=="unavailable") tray.ShowBalloonTip(3000,"ZentaTra","Автоподключение пропущено: выбранный сервер временно недоступен.",System.Windows.Forms.ToolTipIcon.Warning);}
    } catch(Exception e){ Diagnostics.Write("Restore session",e); if(IsRevokedSession(e)){ SecureStore.Clear(); deviceId=null; Login("Старая сессия отозвана. Войдите один раз для её обновления."); } else Login("Не удалось связаться с сервером. Проверьте интернет и повторите вход.");}
   }
   void Login(string notice="") {
@@ -67,7 +68,7 @@ namespace ZentaTra {
      KnownAccountStore.Remember(email.Text);
      // The email is remembered as typed, while the trimmed email is sent to the API and saved to
      // the store.
-     await api.Login(email.Text.Trim(),password.Password,deviceId);SecureStore.Save(api.RefreshToken,deviceId,email.Text.Trim());servers=await api.Servers();selected=RememberedServerOrFirst();Home();WarmConfiguration(selected);
+     await api.Login(email.Text.Trim(),password.Password,deviceId);SecureStore.Save(api.RefreshToken,deviceId,email.Text.Trim());servers=await api.Servers();selected=RememberedServerOrFirst();Home();RefreshProtocolLabel(selected);
     }catch(Exception e){Diagnostics.Write("Login",e);errorText.Text=e.Message+(Diagnostics.LastErrorCode==""?"":"\nКод: "+Diagnostics.LastErrorCode);login.IsEnabled=true;login.Content="Войти";}
    };
    login.Click+=async delegate {
@@ -75,12 +76,12 @@ namespace ZentaTra {
    };
    email.KeyDown+=async delegate(object s,KeyEventArgs e){if(e.Key==Key.Return)await submit();};
    password.KeyDown+=async delegate(object s,KeyEventArgs e){if(e.Key==Key.Return)await submit();};
-   go(Card("ZentaTra","Вход в защищённый кабинет","Почта и пароль применяются ко всем серверам",new UIElement[]
+   ShowAuthCard(AuthCard("ZentaTra","Вход в защищённый кабинет","Почта и пароль применяются ко всем серверам",new UIElement[]
     {
      UiPolish.Notice(notice), container,
      UiPolish.Link("Забыли пароль?",delegate{ForgotPassword(email.Text.Trim());}),
      UiPolish.Link("Создать учётную запись",delegate{Register(email.Text.Trim());})
-    }));
+    }),email);
   }
   void Register(string prefilled="") {
    var container=new StackPanel{MaxWidth=350};
@@ -106,8 +107,24 @@ namespace ZentaTra {
    // Return submits only from the referral field, since the password boxes have no key handler on
    // this form.
    referral.KeyDown+=async delegate(object s,KeyEventArgs e){if(e.Key==Key.Return)await send();};
-   go(Card("Создание аккаунта","Новая учётная запись ZentaTra","После регистрации потребуется проверка почты",new UIElement[]{container,UiPolish.Link("Уже есть аккаунт? Вернуться ко входу",delegate{Login();})}));
+   ShowAuthCard(AuthCard("Создание аккаунта","Новая учётная запись ZentaTra","После регистрации потребуется проверка почты",new UIElement[]{container,UiPolish.Link("Уже есть аккаунт? Вернуться ко входу",delegate{Login();})}),email);
   }
   private async void Exit(object sender,RoutedEventArgs e) { await SaveDiagnosticReport(); }
+  /// <summary>
+  /// The login and registration card: logo, title, subtitle and hint above the form elements.
+  /// </summary>
+  StackPanel AuthCard(string title,string subtitle,string hint,UIElement[] items){var card=AuthPanel(BrandImage(64),Heading(title,24,700,Text,TextAlignment.Center),Heading(subtitle,14,400,Muted,TextAlignment.Center,new Thickness(0,6,0,0)),Heading(hint,12,400,Muted,TextAlignment.Center,new Thickness(0,4,0,18)));foreach(var item in items)card.Children.Add(item);return card;}
+  /// <summary>
+  /// Styling of the login and registration forms. A placeholder is painted as the box background
+  /// while the box is empty; a notice is collapsed when its text is blank.
+  /// </summary>
+  static class UiPolish {
+   static Action Hint(Control box,string text,Func<bool> empty){AutomationProperties.SetHelpText(box,text);var hint=new VisualBrush(new TextBlock{Text=text,Foreground=Muted,FontSize=13,Padding=new Thickness(10,0,0,0)}){AlignmentX=AlignmentX.Left,AlignmentY=AlignmentY.Center,Stretch=Stretch.None};Action paint=()=>{if(empty())box.Background=hint;else box.ClearValue(Control.BackgroundProperty);};paint();return paint;}
+   public static void Placeholder(TextBox box,string text){var paint=Hint(box,text,()=>box.Text.Length==0);box.TextChanged+=delegate{paint();};}
+   public static void Placeholder(PasswordBox box,string text){var paint=Hint(box,text,()=>box.Password.Length==0);box.PasswordChanged+=delegate{paint();};}
+   public static void Primary(Button button){button.Template=ButtonTemplate(12);}
+   public static UIElement Notice(string text){return new TextBlock{Text=text??"",Foreground=Orange,FontSize=13,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12),Visibility=string.IsNullOrWhiteSpace(text)?Visibility.Collapsed:Visibility.Visible};}
+   public static UIElement Link(string text,RoutedEventHandler click){var link=new Button{Content=text,Background=Brushes.Transparent,Foreground=Mint,BorderThickness=new Thickness(0),Cursor=Cursors.Hand,Padding=new Thickness(6),HorizontalAlignment=HorizontalAlignment.Center,Template=ButtonTemplate(8)};link.Click+=click;return link;}
+  }
  }
 }

@@ -28,10 +28,10 @@ sealed partial class WpfMainWindow:Window{
 // Installing is refused while a switch or reconnect runs. Bumping connectionGeneration makes a
 // Restore that captured the old value skip keeping the running tunnel.
 if(MessageBox.Show(prompt,"Обновление ZentaTra",MessageBoxButton.YesNo,MessageBoxImage.Asterisk)!=MessageBoxResult.Yes)return;Loading("Скачиваем и проверяем обновление…");string installer=await UpdateManager.DownloadAsync(manifest);if(changingConnection||reconnecting)throw new InvalidOperationException("Дождитесь завершения переключения VPN и повторите установку.");changingConnection=true;connectionLocked=true;connectionGeneration++;
-// tun, singBox and rawRouting are stopped off the UI thread before the installer starts, and
+// The tunnel is stopped off the UI thread before the installer starts, and
 // allowExit is set before Shutdown. On failure the message is shown only for manual checks, and
 // the session view comes back.
-if(connected){await Task.Run(()=>{tun.Stop();singBox.Stop();rawRouting.Stop();});connected=false;connectedSince=null;connectionState="disconnected";}UpdateManager.StartInstaller(installer);allowExit=true;tray.Visible=false;Application.Current.Shutdown();}catch(Exception a){Diagnostics.Write("Update",a);if(manual)MessageBox.Show(a.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Exclamation);ReturnToSessionView();}}
+if(connected){await Task.Run(()=>tunnel.Disconnect());connected=false;connectedSince=null;connectionState="disconnected";}UpdateManager.StartInstaller(installer);allowExit=true;tray.Visible=false;Application.Current.Shutdown();}catch(Exception a){Diagnostics.Write("Update",a);if(manual)MessageBox.Show(a.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Exclamation);ReturnToSessionView();}}
 finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  /// <summary>
  /// stored[0] is the refresh token, [1] the device id and [2] an optional email. Fewer than two
@@ -45,20 +45,20 @@ finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  servers=await api.Servers();selected=RememberedServerOrFirst();int generation=connectionGeneration;
  // The generation is captured before detection, so a change made meanwhile prevents reusing this
  // snapshot.
- TunnelSnapshot snapshot=await Task.Run(()=>{lock(connectionGate){return DetectTunnelLocked();}});
+ TunnelSnapshot snapshot=await Task.Run(()=>{lock(connectionGate){return tunnel.Snapshot();}});
  if(generation==connectionGeneration&&TryRestoreRunningVless(snapshot)){
  Diagnostics.Write("VLESS startup restored","server="+Display(selected)+"; verified current connection retained without restart");Home();return;}
  // Auto-connect is skipped when the server is "unavailable", and a three-second tray warning says
  // so.
  if(settings.AutoConnect&&selected!=null&&Availability(selected)!="unavailable")await Toggle();
- else{Home();WarmConfiguration(selected);if(settings.AutoConnect&&selected!=null&&Availability(selected)=="unavailable")tray.ShowBalloonTip(3000,"ZentaTra","Автоподключение пропущено: выбранный сервер временно недоступен.",Forms.ToolTipIcon.Warning);}
- }catch(Exception a){Diagnostics.Write("Restore session",a);if(IsRevokedSession(a)){SecureStore.Clear();deviceId=null;Login("Сессия истекла или отозвана. Войдите снова, чтобы продолжить.");}else ShowOfflineSession();}
+ else{Home();RefreshProtocolLabel(selected);if(settings.AutoConnect&&selected!=null&&Availability(selected)=="unavailable")tray.ShowBalloonTip(3000,"ZentaTra","Автоподключение пропущено: выбранный сервер временно недоступен.",Forms.ToolTipIcon.Warning);}
+ }catch(Exception a){Diagnostics.Write("Restore session",a);if(IsRevokedSession(a)){try{await Task.Run(()=>tunnel.Disconnect());}catch(Exception e){Diagnostics.Write("Restore disconnect",e);}SecureStore.Clear();deviceId=null;Login("Сессия истекла или отозвана. Войдите снова, чтобы продолжить.");}else ShowOfflineSession();}
  }
  async void StartRestore(){await Restore();}
  /// <summary>
  /// Returns at once if a change is already running. It disconnects quietly under connectionGate.
  /// </summary>
- async void GoOffline(){if(changingConnection)return;changingConnection=true;try{await Task.Run(()=>{lock(connectionGate){DisconnectLocked(quiet:true);}});
+ async void GoOffline(){if(changingConnection)return;changingConnection=true;try{await Task.Run(()=>{lock(connectionGate){try{tunnel.Disconnect();}catch(Exception e){Diagnostics.Write("Disconnect",e);}}});
  connected=false;ShowOfflineSession();}catch(Exception a){MessageBox.Show(a.Message);}finally{changingConnection=false;}}
  sealed partial class LoginForm{public string loginDevice;public TextBox email;public PasswordBox password;public TextBlock errorText;public Button login;public Func<Task>submit;public WpfMainWindow owner;
  public async Task SubmitAsync(){
@@ -70,7 +70,7 @@ finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  KnownAccountStore.Remember(email.Text);
  await owner.api.Login(email.Text.Trim(),password.Password,owner.deviceId);
  SecureStore.Save(owner.api.RefreshToken,owner.deviceId,email.Text.Trim());
- owner.servers=await owner.api.Servers();owner.selected=owner.RememberedServerOrFirst();owner.Home();owner.WarmConfiguration(owner.selected);
+ owner.servers=await owner.api.Servers();owner.selected=owner.RememberedServerOrFirst();owner.Home();owner.RefreshProtocolLabel(owner.selected);
  }catch(Exception a){Diagnostics.Write("Login",a);errorText.Text=a.Message+(Diagnostics.LastErrorCode==""?"":"\nКод: "+Diagnostics.LastErrorCode);login.IsEnabled=true;login.Content="Войти";}
  }
  /// <summary>

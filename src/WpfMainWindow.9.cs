@@ -1,8 +1,8 @@
 /*
- * Builds three account screens that each replace the window content: registration, email
- * confirmation and the forgotten-password request. Each screen calls Panel with its header
- * elements, adds its own inputs and buttons to card, then calls Show with the field that should
- * start focused. Every submit path is an async delegate shared by the button click and the Return
+ * Builds the account screens that each replace the window content: registration, email
+ * confirmation, the forgotten-password request and the new password. Each screen builds its card
+ * with AuthPanel from its header elements, adds its own inputs and buttons to card, then calls
+ * ShowAuthCard with the field that should start focused. Every submit path is an async delegate shared by the button click and the Return
  * key. It checks the input locally, disables the button while awaiting the api call, and on
  * success moves to the next screen. Any exception's message is written into that screen's inline
  * error TextBlock and the button is restored.
@@ -47,31 +47,52 @@ namespace ZentaTra
             root.Children.Add(new ScrollViewer { Content = frame, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             if (focus != null) focus.Loaded += delegate { focus.Focus(); };
         }
+        private StackPanel AuthPanel(params UIElement[] header)
+        {
+            var card = new StackPanel();
+            foreach (var element in header) card.Children.Add(element);
+            return card;
+        }
+        private static TextBlock Heading(string text, double size, int weight, Brush brush, TextAlignment alignment, Thickness margin = default(Thickness))
+        {
+            var block = T(text, size, brush, FontWeight.FromOpenTypeWeight(weight));
+            block.TextAlignment = alignment; block.TextWrapping = TextWrapping.Wrap; block.Margin = margin;
+            return block;
+        }
+        private static TextBlock Caption(string text, double size, bool bold, Brush brush, double left, double top, double right, double bottom)
+        {
+            return Heading(text, size, bold ? 700 : 400, brush, TextAlignment.Center, new Thickness(left, top, right, bottom));
+        }
+        /// <summary>
+        /// The password twin of AuthTextField: a muted label and a rounded password box added to
+        /// the stack.
+        /// </summary>
+        private PasswordBox AuthPasswordField(StackPanel stack, string label)
+        {
+            stack.Children.Add(T(label, 12, Muted));
+            var box = new PasswordBox { PasswordChar = '•', Height = 40, FontSize = 16, Background = Brushes.Transparent, Foreground = Text, BorderThickness = new Thickness(0), Padding = new Thickness(10, 7, 10, 7) };
+            var frame = Box(box, Card2, new CornerRadius(11), new Thickness(0)); frame.Margin = new Thickness(0, 6, 0, 14); stack.Children.Add(frame);
+            return box;
+        }
         /// <summary>
         /// Registration screen; a successful api.Register hands the trimmed email to
         /// VerifyRegistration.
         /// </summary>
         private void ShowRegister()
         {
-            Panel("ZentaTra — регистрация", new UIElement[] {
-                new Mark(72),
-                Label("ZENTATRA", 13, true, Mint, 0, 8, 0, 7),
-                Text("Создайте аккаунт", 28, 800, Ink, TextAlignment.Center, new Thickness(0, 0, 0, 6)),
-                Text("Выбранный сервер привязывается навсегда", 12, 500, Dim, TextAlignment.Center, new Thickness(0, 0, 0, 20))
+            var card = AuthPanel(new UIElement[] {
+                BrandImage(72),
+                Caption("ZENTATRA", 13, true, Mint, 0, 8, 0, 7),
+                Heading("Создайте аккаунт", 28, 800, Text, TextAlignment.Center, new Thickness(0, 0, 0, 6)),
+                Heading("Выбранный сервер привязывается навсегда", 12, 500, Muted, TextAlignment.Center, new Thickness(0, 0, 0, 20))
             });
-            var email = Field("Электронная почта", "example@mail.com", false, false);
-            var passwordBox = new PasswordBox { PasswordChar = '•', Style = (Style)FindResource("Box") };
-            var password = Field("Пароль (от 10 символов)", "", true, false, passwordBox);
-            var repeatBox = new PasswordBox { PasswordChar = '•', Style = (Style)FindResource("Box") };
-            var repeat = Field("Подтвердите пароль", "", true, false, repeatBox);
-            var referral = Field("Реферальный код (необязательно)", "", false, false);
-            // Prefills the optional referral field from settings.ReferralCode, which the user can
-            // still edit or clear.
-            referral.Text = settings.ReferralCode;
-            card.Children.Add(referral);
+            var email = AuthTextField(card, "Электронная почта");
+            var password = AuthPasswordField(card, "Пароль (от 10 символов)");
+            var repeat = AuthPasswordField(card, "Подтвердите пароль");
+            var referral = AuthTextField(card, "Реферальный код (необязательно)");
             var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
             card.Children.Add(errorText);
-            var submit = PrimaryButton("Зарегистрироваться", null);
+            var submit = Btn("Зарегистрироваться", Mint, null);
             // Validation stops at the first failing rule: empty input, then length, then mismatch.
             // For example, password "abc" with repeat "abd" shows only the ten-character message.
             Func<Task> send = async delegate {
@@ -105,8 +126,8 @@ namespace ZentaTra
             // Return triggers submission only from the referral field, the last input on the form.
             referral.KeyDown += async delegate (object s, KeyEventArgs e) { if (e.Key == Key.Return) await send(); };
             card.Children.Add(submit);
-            card.Children.Add(Muted("Уже есть аккаунт?", "Войти", delegate { Login(""); }, 0, 18, 0));
-            Show(email);
+            card.Children.Add(UiPolish.Link("Уже есть аккаунт? Войти", delegate { Login(""); }));
+            ShowAuthCard(card, email);
         }
         /// <summary>
         /// Confirmation screen for a just-registered email. On success it sends the user to Login
@@ -114,15 +135,15 @@ namespace ZentaTra
         /// </summary>
         private void VerifyRegistration(string email)
         {
-            Panel("ZentaTra — подтверждение", new UIElement[] {
-                new Mark(72, true),
-                Label("ПОСЛЕДНИЙ ШАГ", 13, true, Mint, 0, 8, 0, 7),
-                Text("Подтвердите email", 28, 800, Ink, TextAlignment.Center),
-                Text("Код отправлен на " + email, 12, 500, Dim, TextAlignment.Center, new Thickness(0, 8, 0, 24))
+            var card = AuthPanel(new UIElement[] {
+                BrandImage(72),
+                Caption("ПОСЛЕДНИЙ ШАГ", 13, true, Mint, 0, 8, 0, 7),
+                Heading("Подтвердите email", 28, 800, Text, TextAlignment.Center),
+                Heading("Код отправлен на " + email, 12, 500, Muted, TextAlignment.Center, new Thickness(0, 8, 0, 24))
             });
-            var code = Field("Код из письма", "6 цифр", false, false);
+            var code = AuthTextField(card, "Код из письма");
             var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
-            var submit = PrimaryButton("Подтвердить", null);
+            var submit = Btn("Подтвердить", Mint, null);
             Func<Task> verify = async delegate {
                 // Only the trimmed length is checked, not the characters. " 123456 " passes as
                 // "123456", and "abcdef" also reaches the api.
@@ -167,23 +188,23 @@ namespace ZentaTra
             card.Children.Add(resend);
             card.Children.Add(submit);
             card.Children.Add(errorText);
-            Show(code);
+            ShowAuthCard(card, code);
         }
         /// <summary>
-        /// Forgotten-password screen; after api.ForgotPassword succeeds, ResetPassword receives the
-        /// trimmed email.
+        /// Forgotten-password screen, prefilled with the email typed on the login form; after
+        /// api.ForgotPassword succeeds, ResetPassword receives the trimmed email.
         /// </summary>
-        private void ShowForgotPassword()
+        private void ForgotPassword(string prefilled)
         {
-            Panel("ZentaTra — пароль", new UIElement[] {
-                new Mark(72),
-                Label("ВОССТАНОВЛЕНИЕ", 13, true, Mint, 0, 8, 0, 7),
-                Text("Забыли пароль?", 28, 800, Ink, TextAlignment.Center),
-                Text("Отправим одноразовый код на почту", 12, 500, Dim, TextAlignment.Center, new Thickness(0, 8, 0, 24))
+            var card = AuthPanel(new UIElement[] {
+                BrandImage(72),
+                Caption("ВОССТАНОВЛЕНИЕ", 13, true, Mint, 0, 8, 0, 7),
+                Heading("Забыли пароль?", 28, 800, Text, TextAlignment.Center),
+                Heading("Отправим одноразовый код на почту", 12, 500, Muted, TextAlignment.Center, new Thickness(0, 8, 0, 24))
             });
-            var email = Field("Электронная почта", "example@mail.com", false, false);
+            var email = AuthTextField(card, "Электронная почта", prefilled);
             var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
-            var submit = PrimaryButton("Отправить код", null);
+            var submit = Btn("Отправить код", Mint, null);
             Func<Task> send = async delegate {
                 var userEmail = email.Text.Trim();
                 // Only emptiness is checked here. Any other format problem surfaces as the api
@@ -209,7 +230,30 @@ namespace ZentaTra
             email.KeyDown += async delegate (object s, KeyEventArgs e) { if (e.Key == Key.Return) await send(); };
             card.Children.Add(submit);
             card.Children.Add(errorText);
-            Show(email);
+            ShowAuthCard(card, email);
+        }
+        /// <summary>
+        /// New-password screen for the email the code was sent to; BindPasswordReset checks the
+        /// code and passwords, calls api.ResetPassword and returns to Login.
+        /// </summary>
+        private void ResetPassword(string email)
+        {
+            var card = AuthPanel(new UIElement[] {
+                BrandImage(72),
+                Caption("ВОССТАНОВЛЕНИЕ", 13, true, Mint, 0, 8, 0, 7),
+                Heading("Новый пароль", 28, 800, Text, TextAlignment.Center),
+                Heading("Код отправлен на " + email, 12, 500, Muted, TextAlignment.Center, new Thickness(0, 8, 0, 24))
+            });
+            var code = AuthTextField(card, "Код из письма");
+            var password = AuthPasswordField(card, "Новый пароль (от 10 символов)");
+            var repeat = AuthPasswordField(card, "Подтвердите пароль");
+            var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
+            var submit = Btn("Изменить пароль", Mint, null);
+            BindPasswordReset(email, code, password, repeat, errorText, submit);
+            card.Children.Add(errorText);
+            card.Children.Add(submit);
+            card.Children.Add(UiPolish.Link("Вернуться ко входу", delegate { Login(""); }));
+            ShowAuthCard(card, code);
         }
     }
 }

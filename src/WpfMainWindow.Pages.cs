@@ -51,9 +51,9 @@ namespace ZentaTra {
             // The server count comes from AllAccountServers at the moment the page is built, so it
             // does not change until the page is opened again.
             var meta=T(AllAccountServers().Count+" доступных серверов",10.5,Muted); meta.Margin=new System.Windows.Thickness(0,3,0,0); name.Children.Add(meta); Grid.SetColumn(name,1); accountGrid.Children.Add(name);
-            // Refresh waits for Sync to finish before it closes the top overlay and shows the
-            // notice, so the sheet stays open during the network call.
-            var refresh=Btn("Обновить",B("#203557"),async (s,e)=>{await Sync();CloseTopOverlay();Notify("Сервер обновлён",false);},38); refresh.FontSize=12; Grid.SetColumn(refresh,2); accountGrid.Children.Add(refresh);
+            // Refresh waits for RefreshHomeCatalog, which shows its own notice or error, before it
+            // closes the top overlay, so the sheet stays open during the network call.
+            var refresh=Btn("Обновить",B("#203557"),async (s,e)=>{await RefreshHomeCatalog();CloseTopOverlay();},38); refresh.FontSize=12; Grid.SetColumn(refresh,2); accountGrid.Children.Add(refresh);
             var accountCard=Box(accountGrid,B("#0C1628"),new System.Windows.CornerRadius(18),new System.Windows.Thickness(12,11,10,11)); panel.Children.Add(accountCard);
             var help=T("ПОМОЩЬ",10,Muted,System.Windows.FontWeights.Bold); help.Margin=new System.Windows.Thickness(2,16,0,8); panel.Children.Add(help);
             var support=new StackPanel();
@@ -62,29 +62,16 @@ namespace ZentaTra {
             // used only when that attribute is absent or blank.
             var informational=(System.Reflection.AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(),typeof(System.Reflection.AssemblyInformationalVersionAttribute));
             var version=informational!=null && !string.IsNullOrWhiteSpace(informational.InformationalVersion)?informational.InformationalVersion:System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            var updates=SettingsActionRow("i","Обновления","Версия "+version,(s,e)=>Notify("У вас актуальная версия",false)); updates.BorderThickness=new System.Windows.Thickness(0);
+            var updates=SettingsActionRow("i","Обновления","Версия "+version,async(s,e)=>await CheckForUpdates(true)); updates.BorderThickness=new System.Windows.Thickness(0);
             support.Children.Add(diagnostics); support.Children.Add(updates); panel.Children.Add(Box(support,Card2,new System.Windows.CornerRadius(18),new System.Windows.Thickness(0)));
-            var save=Btn("Сохранить изменения",Mint,(s,e)=>{
-                // The new settings object carries Server, the route lists and split tunnelling
-                // over from the current settings, sets every Common* field to fixed literals, and
-                // takes the five behaviour flags and the theme from the toggles. A toggle in the
-                // indeterminate state counts as off because each flag is compared with == true.
-                var next=new AppSettings{Server=settings.Server,CommonCity="Рекомендованный сервер",CommonProfile="auto",CommonProtocol="Авто",CommonPort="Авто",CommonTunnel="Авто",RouteDomains=settings.RouteDomains,RouteApps=settings.RouteApps,SplitTunneling=settings.SplitTunneling,AutoConnect=rowCheckBoxes[1].IsChecked==true,KillSwitch=rowCheckBoxes[2].IsChecked==true,AutoStart=rowCheckBoxes[3].IsChecked==true,StartMinimized=rowCheckBoxes[4].IsChecked==true,CloseToTray=rowCheckBoxes[5].IsChecked==true,LightTheme=lightCheck.IsChecked==true};
-                // AutoStart is only called directly here when autostart is turned off.
-                if(!next.AutoStart) AutoStart.Set(false);
-                Save(next); CloseTopOverlay(); Notify("Настройки сохранены",false);
-            },46); save.Margin=new System.Windows.Thickness(0,16,0,0); panel.Children.Add(save);
+            // The five behaviour flags are saved from the toggles; the theme is saved by SwitchTheme.
+            var save=Btn("Сохранить изменения",Mint,(s,e)=>SaveSettingsAndRestart(rowCheckBoxes[1],rowCheckBoxes[2],rowCheckBoxes[3],rowCheckBoxes[4],rowCheckBoxes[5]),46); save.Margin=new System.Windows.Thickness(0,16,0,0); panel.Children.Add(save);
             // The handler returns early unless the user confirms with OK.
             var signOut=Btn("Выйти из аккаунта",Brushes.Transparent,async(s,e)=>{
                 if(MessageBox.Show("Отключить VPN и выйти из аккаунта?","ZentaTra",MessageBoxButton.OKCancel,MessageBoxImage.Warning)!=MessageBoxResult.OK)return;
-                // A failed logout request is ignored, so local sign-out still goes ahead when the
-                // server cannot be reached.
-                try{await api.Post("logout","{}","session_token="+api.Token);}catch{}
-                // The tunnel is disconnected first, and only then are the session, secure tokens,
-                // API token and account access cleared and autostart turned off, before the window
-                // closes.
-                await VpnManager.Disconnect(); ConfigStore.ClearSession(); SecureStore.Clear(); api.SetToken(""); api.ClearAccountAccess(); AutoStart.Set(false);
-                Close();
+                // Logout stops the tunnel, revokes the session, clears the stored tokens and opens
+                // the sign-in form, where another account can be used.
+                await Logout();
             },42); signOut.Foreground=B("#FF91A1"); signOut.Margin=new System.Windows.Thickness(0,5,0,0); panel.Children.Add(signOut);
             // This runs after every SettingRow call has filled its slot, so all six checkboxes,
             // the theme toggle included, get the same toggle template.
@@ -106,9 +93,9 @@ namespace ZentaTra {
             // The click handler is attached separately so the lambda can disable and re-enable the
             // same button.
             refresh=Btn("Обновить с сайта",Card2,null,40);
-            // After a successful Sync the page is rebuilt by calling OpenIssuedAccess again; the
-            // finally block re-enables the button even if Sync throws.
-            refresh.Click += async (s,e)=>{refresh.IsEnabled=false;try{await Sync();OpenIssuedAccess();}finally{refresh.IsEnabled=true;}};
+            // After RefreshHomeCatalog the page is rebuilt by calling OpenIssuedAccess again; the
+            // finally block re-enables the button even if the refresh throws.
+            refresh.Click += async (s,e)=>{refresh.IsEnabled=false;try{await RefreshHomeCatalog();OpenIssuedAccess();}finally{refresh.IsEnabled=true;}};
             panel.Children.Add(refresh);
             // The fetch time is shown only when the access data exists and has a timestamp,
             // converted to local time.
@@ -173,14 +160,14 @@ namespace ZentaTra {
                 var button=(Button)s;
                 button.IsEnabled=false;
                 try{
-                    var path=await DiagnosticReport.GenerateAsync();
-                    Notify("Отчёт сохранён на рабочий стол",false);
+                    var path=await SaveDiagnosticReportToDesktop();
+                    ShowToast("Отчёт сохранён на рабочий стол");
                     // Failing to open Explorer is logged under its own key and caught here, so it
                     // does not trigger the report-failure dialog after the report was already
                     // saved.
-                    try{System.Diagnostics.Process.Start("explorer.exe","/select,\""+path+"\"");}catch(Exception openError){Diagnostics.Error("WPF.DiagnosticReport.Open",openError);}
+                    try{System.Diagnostics.Process.Start("explorer.exe","/select,\""+path+"\"");}catch(Exception openError){Diagnostics.Write("WPF.DiagnosticReport.Open",openError);}
                 }catch(Exception reportError){
-                    Diagnostics.Error("WPF.DiagnosticReport",reportError);
+                    Diagnostics.Write("WPF.DiagnosticReport",reportError);
                     MessageBox.Show("Не удалось сформировать отчёт. Проверьте доступ к папке рабочего стола.","ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);
                 }finally{button.IsEnabled=true;}
             },44); panel.Children.Add(generateReport);
@@ -190,7 +177,7 @@ namespace ZentaTra {
             var openLog=Btn("Открыть журнал приложения",Card2,(s,e)=>{try{var folder=System.IO.Path.GetDirectoryName(Diagnostics.FilePath);System.IO.Directory.CreateDirectory(folder);if(!System.IO.File.Exists(Diagnostics.FilePath))System.IO.File.WriteAllText(Diagnostics.FilePath,"Ошибок пока не зарегистрировано."+Environment.NewLine,new System.Text.UTF8Encoding(false));System.Diagnostics.Process.Start("notepad.exe",Diagnostics.FilePath);}catch(Exception error){MessageBox.Show(error.Message);}},44);openLog.Margin=new System.Windows.Thickness(0,8,0,0);panel.Children.Add(openLog);
             // The test and repair handlers are attached after all buttons are built, and each
             // receives its own button so the method can disable it during the run.
-            test.Click += async (s,e)=>await RunConnectionTest(test); repair.Click += async (s,e)=>await RepairInternet(repair);
+            test.Click += async (s,e)=>await TestConnection(test); repair.Click += async (s,e)=>await RepairNetworkButton(repair);
         }
         private async System.Threading.Tasks.Task RunConnectionTest(Button button){
             button.IsEnabled=false;
@@ -199,8 +186,8 @@ namespace ZentaTra {
             // present, and ISP (organization, else isp). If parsing fails or yields no object, the
             // raw text is shown, or "IP: —" when it is blank. A parse error is logged but does not
             // abort, and the ping is awaited while the message text is being built.
-            try{Notify("Checking",false);var info=await Network.PublicInfoBestEffort();string parsed=null,text=((info??"")+"").Trim();try{var obj=new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(text)as System.Collections.Generic.Dictionary<string,object>;if(obj!=null)parsed="IP: "+V(obj,"ip","—")+Environment.NewLine+"Country: "+V(obj,"country_name",V(obj,"country","—"))+(V(obj,"city","")==""?"":Environment.NewLine+"City: "+V(obj,"city",""))+Environment.NewLine+"ISP: "+V(obj,"organization",V(obj,"isp","—"));}catch(Exception parseError){Diagnostics.Error("WPF.PublicInfo.Parse",parseError);}MessageBox.Show((string.IsNullOrWhiteSpace(parsed)?(string.IsNullOrWhiteSpace(text)?"IP: —":text):parsed)+Environment.NewLine+Environment.NewLine+"Ping: "+await Network.ApiPingBestEffort()+" ms","Диагностика сети");}
-            catch(Exception error){Diagnostics.Error("WPF.Diagnostics.PublicInfo",error);MessageBox.Show("Не удалось выполнить диагностику. Код ошибки: "+Diagnostics.CodeFor("WPF.Diagnostics.PublicInfo")+Environment.NewLine+"Журнал: "+Diagnostics.FilePath,"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}
+            try{ShowToast("Checking");var info=await ExternalAddress("https://v4.ident.me");string parsed=null,text=((info??"")+"").Trim();try{var obj=new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(text)as System.Collections.Generic.Dictionary<string,object>;if(obj!=null)parsed="IP: "+V(obj,"ip","—")+Environment.NewLine+"Country: "+V(obj,"country_name",V(obj,"country","—"))+(V(obj,"city","")==""?"":Environment.NewLine+"City: "+V(obj,"city",""))+Environment.NewLine+"ISP: "+V(obj,"organization",V(obj,"isp","—"));}catch(Exception parseError){Diagnostics.Write("WPF.PublicInfo.Parse",parseError);}MessageBox.Show((string.IsNullOrWhiteSpace(parsed)?(string.IsNullOrWhiteSpace(text)?"IP: —":text):parsed)+Environment.NewLine+Environment.NewLine+"Ping: "+(selected==null?-1:await MeasureServerLatency(selected,true))+" ms","Диагностика сети");}
+            catch(Exception error){Diagnostics.Write("WPF.Diagnostics.PublicInfo",error);MessageBox.Show("Не удалось выполнить диагностику. Код ошибки: "+Diagnostics.LastErrorCode+Environment.NewLine+"Журнал: "+Diagnostics.FilePath,"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);}
             finally{button.IsEnabled=true;}
         }
         /// <summary>
@@ -212,22 +199,22 @@ namespace ZentaTra {
             try{
                 // When the tunnel is not running, Disconnect is still awaited. When it is running,
                 // only the state is set to Disconnecting and no disconnect call is made here.
-                if(!VpnManager.Running) await VpnManager.Disconnect();
-                else ConnectionState=AppState.ConnectionState.Disconnecting;
-                RebuildStatus();
-                var result=await Windows10InternetRepair.RepairAsync();
+                if(!connected) await System.Threading.Tasks.Task.Run(()=>tunnel.Disconnect());
+                else connectionState="disconnecting";
+                RefreshHomeConnectionStatus();
+                var repaired=await System.Threading.Tasks.Task.Run(()=>tunnel.RepairNetwork());var result="Служба остановлена: "+(repaired.ServiceStopped?"да":"нет")+"; DNS-кэш очищен: "+(repaired.DnsCacheFlushed?"да":"нет");
                 // The repair result text is logged and then shown in full in the dialog.
-                Diagnostics.Info("WPF.RepairInternet.Result",result);
-                ConnectionState=AppState.ConnectionState.Disconnected;
-                RebuildStatus();
-                Notify("Готово. Рекомендуется перезагрузка Windows",false);
+                Diagnostics.Write("WPF.RepairInternet.Result",result);
+                connectionState="disconnected";
+                RefreshHomeConnectionStatus();
+                ShowToast("Готово. Рекомендуется перезагрузка Windows");
                 MessageBox.Show(result+Environment.NewLine+Environment.NewLine+"После перезагрузки проверьте соединение.","ZentaTra",MessageBoxButton.OK,MessageBoxImage.Information);
             }catch(Exception error){
-                Diagnostics.Error("WPF.RepairInternet",error);
-                ConnectionState=AppState.ConnectionState.Disconnected;
-                RebuildStatus();
-                Notify("Не удалось выполнить восстановление",false);
-                MessageBox.Show("Не удалось выполнить автоматическое восстановление. Не перезагружайте систему вслепую: проверьте, отключены ли VPN и работает ли доступ к интернету. Код ошибки: "+Diagnostics.CodeFor("WPF.RepairInternet"),"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);
+                Diagnostics.Write("WPF.RepairInternet",error);
+                connectionState="disconnected";
+                RefreshHomeConnectionStatus();
+                ShowToast("Не удалось выполнить восстановление");
+                MessageBox.Show("Не удалось выполнить автоматическое восстановление. Не перезагружайте систему вслепую: проверьте, отключены ли VPN и работает ли доступ к интернету. Код ошибки: "+Diagnostics.LastErrorCode,"ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);
             }finally{button.IsEnabled=true;}
         }
         /// <summary>
