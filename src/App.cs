@@ -211,6 +211,18 @@ namespace ZentaTra
         }
 
         /// <summary>
+        /// The full path of a local, existing .exe file (the rules of Validate); "" for anything else.
+        /// </summary>
+        public static string Identity(string path)
+        {
+            path = (path ?? "").Trim();
+            if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal)
+                || !string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase)
+                || !File.Exists(path)) return "";
+            return Path.GetFullPath(path);
+        }
+
+        /// <summary>
         /// Returns the trimmed, case-insensitively deduplicated list only when enabled; disabled or
         /// null settings give an empty list without any checks. When enabled, an empty list or any
         /// bad path throws with a user-facing message.

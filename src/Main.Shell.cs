@@ -106,7 +106,7 @@ namespace ZentaTra
         /// The icon is always drawn at 15 px whatever the button size. Half the size is passed to
         /// ButtonTemplate, and the click handler is optional.
         /// </summary>
-        Button IconButton(string geometry,System.Windows.Media.Brush background,System.Windows.Media.Brush iconColor,double size,RoutedEventHandler click)
+        Button IconButton(string geometry,System.Windows.Media.Brush background,System.Windows.Media.Brush iconColor,double size,RoutedEventHandler click=null)
         {
           var button=new Button{Width=size,Height=size,Content=LineIcon(geometry,15,iconColor),Background=background,Foreground=iconColor,BorderThickness=new Thickness(0),HorizontalContentAlignment=System.Windows.HorizontalAlignment.Center,VerticalContentAlignment=System.Windows.VerticalAlignment.Center,Cursor=System.Windows.Input.Cursors.Hand,Template=ButtonTemplate(size/2)};
           if(click!=null) button.Click+=click;return button;
@@ -239,7 +239,7 @@ namespace ZentaTra
           var generation=latencyGeneration;
           var key=LatencyKey(server);
           SetLatencyText(target,await MeasureServerLatency(server),server);
-          PingLog.Trace(key,"label-available generation-current="+(generation==latencyGeneration));
+          if(Environment.GetEnvironmentVariable("SYVEVEX_LATENCY_DIAGNOSTICS")=="1")Diagnostics.Write("Latency probe","endpoint="+key+"; label-available generation-current="+(generation==latencyGeneration));
         }
         /// <summary>
         /// The generation is bumped first, so any probe still running fails its generation check

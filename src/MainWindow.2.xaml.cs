@@ -108,6 +108,49 @@ namespace ZentaTra
             public int Right;
             public int Bottom;
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern IntPtr MonitorFromWindow(IntPtr window, uint flags);
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
+
+        /// <summary>
+        /// Work area of the window's monitor (nearest one) in device-independent units.
+        /// </summary>
+        Rect WorkArea()
+        {
+            var info = new MonitorInfo { Size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(MonitorInfo)) };
+            var source = PresentationSource.FromVisual(this);
+            IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            if (handle == IntPtr.Zero || source == null || source.CompositionTarget == null || !GetMonitorInfo(MonitorFromWindow(handle, 2), ref info))
+                return SystemParameters.WorkArea;
+            var toDip = source.CompositionTarget.TransformFromDevice;
+            return new Rect(toDip.Transform(new Point(info.Work.Left, info.Work.Top)), toDip.Transform(new Point(info.Work.Right, info.Work.Bottom)));
+        }
+
+        /// <summary>
+        /// Shrinks the window to the work area if needed (never below its minimum size) and
+        /// centres it there.
+        /// </summary>
+        void InitializeWindowBounds()
+        {
+            FitWindowToScreen();
+            var area = WorkArea();
+            Left = area.Left + (area.Width - Width) / 2;
+            Top = area.Top + (area.Height - Height) / 2;
+        }
+
+        /// <summary>
+        /// Shrinks the window to the work area if needed and moves it fully on screen.
+        /// </summary>
+        void FitWindowToScreen()
+        {
+            var area = WorkArea();
+            Width = Math.Max(MinWidth, Math.Min(Width, area.Width));
+            Height = Math.Max(MinHeight, Math.Min(Height, area.Height));
+            Left = Math.Max(area.Left, Math.Min(Left, area.Right - Width));
+            Top = Math.Max(area.Top, Math.Min(Top, area.Bottom - Height));
+        }
         #endregion
     }
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
@@ -89,6 +90,37 @@ namespace ZentaTra
             Muted = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(light ? "#59665B" : "#A8BBB0"));
             Mint = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(light ? "#235C45" : "#46A77B"));
             Orange = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(light ? "#A66B24" : "#D2A04E"));
+        }
+
+        /// <summary>
+        /// Shows a short notice at the bottom of the window for 2.5 seconds, above overlays and
+        /// replacing one already shown; it takes no clicks.
+        /// </summary>
+        void ShowToast(string message)
+        {
+            foreach (var old in root.Children.OfType<Border>().Where(x => x.Name == "Toast").ToList()) root.Children.Remove(old);
+            var toast = new Border { Name = "Toast", Background = Card2, CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 9, 14, 9), Margin = new Thickness(16, 0, 16, 24),
+                Child = T(message, 12.5, Text), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+            System.Windows.Controls.Panel.SetZIndex(toast, 60);
+            root.Children.Add(toast);
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+            timer.Tick += delegate { timer.Stop(); root.Children.Remove(toast); };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Removes the topmost overlay sheet (z-index 50), if one is open.
+        /// </summary>
+        void CloseTopOverlay()
+        {
+            var overlay = root.Children.OfType<UIElement>().LastOrDefault(x => System.Windows.Controls.Panel.GetZIndex(x) == 50);
+            if (overlay != null) root.Children.Remove(overlay);
+        }
+
+        void AccountErrorMessage(Exception ex)
+        {
+            Diagnostics.Write("Account", ex);
+            MessageBox.Show(this, ex.Message, "ZentaTra", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

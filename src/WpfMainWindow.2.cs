@@ -69,7 +69,7 @@ namespace ZentaTra
             Width=400;Height=760;MinWidth=320;MinHeight=430;ResizeMode=ResizeMode.CanResize;WindowStartupLocation=WindowStartupLocation.CenterScreen;
             Background=Bg;Foreground=Text;FontFamily=new System.Windows.Media.FontFamily("Segoe UI");
             Content=root;
-            // The title bar and saved bounds are applied here because a window handle only exists
+            // The title bar and window bounds are applied here because a window handle only exists
             // once the source is initialized.
             SourceInitialized+=delegate{ApplyTitleBarTheme();InitializeWindowBounds();};
             var menu=new Forms.ContextMenuStrip{ShowImageMargin=false};

@@ -145,7 +145,7 @@ namespace ZentaTra {
         static bool IsHomeProtocolLayout(Grid x) { return x.Name=="HomeProtocolLayout"; }
         /// <summary>
         /// On SourceInitialized the native window exists. The title bar theme is applied before the
-        /// saved bounds are restored.
+        /// window is fitted to its screen.
         /// </summary>
         void HandleSourceInitialized(object s,EventArgs e) { ApplyTitleBarTheme(); InitializeWindowBounds(); } void HandleRestoreRequested(object s,EventArgs e) { RestoreWindow(); }
     }

@@ -65,11 +65,11 @@ namespace ZentaTra {
                 System.Windows.Media.Brushes.Transparent, Muted, 25);
             refreshProtocol.ToolTip = "Обновить " + name + " с сайта";
             // The async handler returns void, so this catch is what keeps sync failures from
-            // escaping to the dispatcher. AWG cards run the account sync; all others run the
-            // subscription sync.
+            // escaping to the dispatcher. One catalog refresh brings both AWG keys and VLESS
+            // subscriptions.
             refreshProtocol.Click += async delegate {
                 try {
-                    if (awg) { await AccountSyncNow(); } else { await VlessSubscriptionSyncNow(); }
+                    await RefreshHomeCatalog();
                 } catch (Exception ex) { AccountErrorMessage(ex); }
             };
             Grid.SetColumn(refreshProtocol, 1);
@@ -79,7 +79,7 @@ namespace ZentaTra {
             ping.ToolTip = "Проверить пинг " + name;
             // The ping check gets the same entries list this card is built from, plus the button
             // itself.
-            ping.Click += delegate(object s, System.Windows.RoutedEventArgs e) { HomeRefreshProtocolPing(awg, entries, ping); };
+            ping.Click += delegate(object s, System.Windows.RoutedEventArgs e) { _ = PingProtocolServers(entries, ping); };
             Grid.SetColumn(ping, 2);
             header.Children.Add(ping);
             // In manual-order mode the refresh and ping buttons are collapsed and no sort button
@@ -353,7 +353,7 @@ namespace ZentaTra {
             StackPanel info = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
             // AWG titles use HomeServerName; VLESS titles fall back from location to server, then
             // to empty text.
-            TextBlock pingTitle = T(awg ? HomeServerName(server) : V(server, "location", V(server, "server", "")),
+            TextBlock pingTitle = T(awg ? ServerName(server) : V(server, "location", V(server, "server", "")),
                 13.5, Text, System.Windows.FontWeights.SemiBold);
             pingTitle.TextWrapping = System.Windows.TextWrapping.NoWrap;
             pingTitle.TextTrimming = System.Windows.TextTrimming.CharacterEllipsis;
@@ -405,23 +405,24 @@ namespace ZentaTra {
             grid.Children.Add(action);
 
             Button button = Btn("", active ? B("#14352F") : System.Windows.Media.Brushes.Transparent, null, height);
-            button.Template = HomeServerButtonTemplate(active);
+            button.Template = ButtonTemplate(10);
             button.Content = grid;
             button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
             button.Padding = new Thickness(2, 0, 3, 0);
             button.ToolTip = awg ? Display(server) + "\n" + AccountAccess.KeyDetails(server)
                 : V(server, "location", "") + " · VLESS / REALITY";
-            // Selecting a row rebuilds the screen, then starts a refresh without awaiting it.
+            // Selecting a row switches to it (a live tunnel reconnects), then starts an
+            // availability refresh without awaiting it.
             button.Click += delegate(object s, System.Windows.RoutedEventArgs e) {
-                selected = server; Home();
-                _ = AccountRefreshData(true);
+                _ = Switch(server);
+                _ = RefreshServerAvailability();
             };
             // Only AWG rows get the rename menu; rename failures go to AccountErrorMessage.
             if (awg) {
                 ContextMenu menu = HomeContextMenu(false);
                 MenuItem rename = new MenuItem { Header = "Переименовать" };
-                rename.Click += async delegate {
-                    try { await AccountRenameServer(server); } catch (Exception ex) { AccountErrorMessage(ex); }
+                rename.Click += delegate {
+                    try { RenameServer(server); } catch (Exception ex) { AccountErrorMessage(ex); }
                 };
                 menu.Items.Add(rename);
                 button.ContextMenu = menu;
@@ -430,7 +431,7 @@ namespace ZentaTra {
             // rebuilt again, and the comparison keeps stale rows from starting a ping measurement.
             int generation = homeGeneration;
             button.Loaded += delegate {
-                if (generation == homeGeneration) { _ = HomeMeasurePing(server, awg, false); }
+                if (generation == homeGeneration) { _ = PingHomeRow(server, awg, generation, false); }
             };
             return button;
         }
@@ -574,6 +575,157 @@ namespace ZentaTra {
             // Uses the label when it is non-empty, otherwise the server value.
             string label = V(server, "label", "").Trim();
             return HomeCountryFromName(label != "" ? label : V(server, "server", ""));
+        }
+        /// <summary>
+        /// Rebuilds the signed-in home screen from the current state: the connection card, the
+        /// AWG/VLESS switch and the card of the viewed protocol, in one Grid named
+        /// HomeProtocolLayout that is root's only child. Every entry is stamped with its "_rs_id".
+        /// </summary>
+        private void Home() {
+            sessionReady = true;
+            homeGeneration++;
+            homePings = new Dictionary<string, TextBlock>();
+            bool awg = homeProtocolView == "awg";
+            var entries = awg ? servers ?? new List<Dictionary<string, object>>()
+                : api.AccountAccess?.VlessServers() ?? new List<Dictionary<string, object>>();
+            foreach (var entry in entries) { entry["_rs_id"] = HomeRowId(entry, awg); }
+            Clear();
+            var content = new StackPanel { Margin = new Thickness(14) };
+            content.Children.Add(ConnectionCard());
+            var views = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(0, 12, 0, 8) };
+            foreach (string view in new[] { "awg", "vless" }) {
+                Button tab = Btn(view.ToUpperInvariant(), view == homeProtocolView ? Card2 : System.Windows.Media.Brushes.Transparent,
+                    delegate { if (homeProtocolView != view) { homeProtocolView = view; Home(); } }, 34);
+                tab.Margin = new Thickness(3, 0, 3, 0);
+                views.Children.Add(tab);
+            }
+            content.Children.Add(views);
+            content.Children.Add(HomeProtocolGroup(homeProtocolView.ToUpperInvariant(),
+                (awg ? "Выдано ключей: " : "Серверов в подписке: ") + entries.Count, entries, awg, 48));
+            ScrollViewer scroll = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, PanningMode = PanningMode.VerticalOnly, CanContentScroll = false };
+            scroll.Resources[typeof(System.Windows.Controls.Primitives.ScrollBar)] = DarkScrollBarStyle();
+            Grid layout = new Grid { Name = "HomeProtocolLayout", Tag = content };
+            layout.Children.Add(scroll);
+            root.Children.Add(layout);
+        }
+        /// <summary>
+        /// Replaces only the connection card of a home screen on display, so lists, overlays and
+        /// scroll positions stay as they are; without a home screen it does nothing.
+        /// </summary>
+        private void RefreshHomeConnectionStatus() {
+            Grid layout = root.Children.OfType<Grid>().FirstOrDefault(IsHomeProtocolLayout);
+            StackPanel content = layout == null ? null : layout.Tag as StackPanel;
+            if (content == null || content.Children.Count == 0) { return; }
+            content.Children.RemoveAt(0);
+            content.Children.Insert(0, ConnectionCard());
+            UpdateElapsed();
+        }
+        /// <summary>
+        /// The split-tunnel quick tile is part of the connection card, so it is repainted under
+        /// the open overlay.
+        /// </summary>
+        private void SyncPrivacyChoice() { RefreshHomeConnectionStatus(); }
+        /// <summary>
+        /// AWG keys followed by the servers of the VLESS subscriptions, as a new list.
+        /// </summary>
+        private List<Dictionary<string, object>> AllAccountServers() {
+            var all = new List<Dictionary<string, object>>(servers ?? new List<Dictionary<string, object>>());
+            if (api.AccountAccess != null) { all.AddRange(api.AccountAccess.VlessServers()); }
+            return all;
+        }
+        /// <summary>
+        /// Key of a home row in homePings and in the saved manual orders.
+        /// </summary>
+        private static string HomeRowId(Dictionary<string, object> server, bool awg) {
+            return (awg ? "awg:" : "vless:") + V(server, "id",
+                V(server, "subscription_id", "") + "/" + V(server, "server", V(server, "server_ip", "")));
+        }
+        /// <summary>
+        /// "manual" follows the order (unknown keys last); "date" (AWG only) puts the newest issue
+        /// first and undated keys last; otherwise entries go by country, then by title.
+        /// </summary>
+        private IEnumerable<Dictionary<string, object>> SortHomeEntries(List<Dictionary<string, object>> entries, bool awg,
+                string mode, IEnumerable<string> order, Func<Dictionary<string, object>, string> key) {
+            if (mode == "manual") {
+                List<string> ids = (order ?? Enumerable.Empty<string>()).ToList();
+                return entries.OrderBy(e => { int i = ids.IndexOf(key(e)); return i < 0 ? int.MaxValue : i; });
+            }
+            var names = new HomeNaturalComparer();
+            Func<Dictionary<string, object>, string> title = e => awg ? ServerName(e) : V(e, "location", V(e, "server", ""));
+            if (mode == "date" && awg) {
+                return entries.OrderBy(e => HomeIssuedAt(e).HasValue ? 0 : 1).ThenByDescending(e => HomeIssuedAt(e))
+                    .ThenBy(HomeSortCountry, names).ThenBy(title, names);
+            }
+            return entries.OrderBy(HomeSortCountry, names).ThenBy(title, names);
+        }
+        /// <summary>
+        /// A row of the manual-order draft: dragged with the mouse or moved by Alt+Up/Down. A drop
+        /// is accepted only from this draft and this build of the home screen.
+        /// </summary>
+        private FrameworkElement HomeDragRow(Dictionary<string, object> server, bool awg, double height) {
+            string id = server["_rs_id"].ToString();
+            Grid grid = new Grid { Height = height, Background = System.Windows.Media.Brushes.Transparent, AllowDrop = true,
+                Focusable = true, Cursor = System.Windows.Input.Cursors.SizeAll };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(37) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            Canvas handle = LineIcon("M3,5 L15,5 M3,9 L15,9 M3,13 L15,13", 14, Muted);
+            handle.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            handle.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            grid.Children.Add(handle);
+            Dictionary<string, object> flagEntity = server;
+            if (!awg) {
+                flagEntity = new Dictionary<string, object>(server);
+                flagEntity["key_code"] = V(server, "country_code", "");
+            }
+            FrameworkElement flag = CountryFlag(flagEntity);
+            flag.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn(flag, 1);
+            grid.Children.Add(flag);
+            TextBlock title = T(awg ? ServerName(server) : V(server, "location", V(server, "server", "")), 13.5, Text, System.Windows.FontWeights.SemiBold);
+            title.TextWrapping = System.Windows.TextWrapping.NoWrap;
+            title.TextTrimming = System.Windows.TextTrimming.CharacterEllipsis;
+            Grid.SetColumn(title, 2);
+            grid.Children.Add(title);
+            AutomationProperties.SetName(grid, title.Text);
+            Action<string, int> place = (moved, index) => {
+                homeOrderDraft.Remove(moved);
+                homeOrderDraft.Insert(Math.Max(0, Math.Min(index, homeOrderDraft.Count)), moved);
+                homeDraftFocus = moved;
+                Dispatcher.BeginInvoke(new Action(Home));
+            };
+            grid.MouseMove += delegate(object s, System.Windows.Input.MouseEventArgs e) {
+                if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || homeActiveDrag != null) { return; }
+                homeActiveDrag = new HomeDragPayload { Token = Guid.NewGuid().ToString("N"), Id = id, Protocol = homeDraftProtocol, Generation = homeGeneration };
+                try { DragDrop.DoDragDrop(grid, homeActiveDrag, DragDropEffects.Move); } finally { homeActiveDrag = null; }
+            };
+            Func<DragEventArgs, HomeDragPayload> accepted = e => {
+                HomeDragPayload payload = e.Data.GetData(typeof(HomeDragPayload)) as HomeDragPayload;
+                return payload != null && homeActiveDrag != null && payload.Token == homeActiveDrag.Token
+                    && payload.Protocol == homeDraftProtocol && payload.Generation == homeGeneration ? payload : null;
+            };
+            grid.DragOver += delegate(object s, DragEventArgs e) {
+                e.Effects = accepted(e) != null ? DragDropEffects.Move : DragDropEffects.None;
+                e.Handled = true;
+            };
+            grid.Drop += delegate(object s, DragEventArgs e) {
+                HomeDragPayload payload = accepted(e);
+                if (payload == null || payload.Id == id || homeOrderDraft == null) { return; }
+                e.Handled = true;
+                homeOrderDraft.Remove(payload.Id);
+                int target = homeOrderDraft.IndexOf(id);
+                place(payload.Id, e.GetPosition(grid).Y > grid.ActualHeight / 2 ? target + 1 : target);
+            };
+            grid.KeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) {
+                System.Windows.Input.Key key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
+                if (System.Windows.Input.Keyboard.Modifiers != System.Windows.Input.ModifierKeys.Alt || homeOrderDraft == null
+                        || (key != System.Windows.Input.Key.Up && key != System.Windows.Input.Key.Down)) { return; }
+                e.Handled = true;
+                place(id, homeOrderDraft.IndexOf(id) + (key == System.Windows.Input.Key.Up ? -1 : 1));
+            };
+            if (homeDraftFocus == id) { grid.Loaded += delegate { grid.Focus(); }; }
+            return grid;
         }
     }
 }

@@ -33,7 +33,7 @@ namespace ZentaTra
         var awg = homeProtocolView == "awg";
         var generation = homeGeneration;
         // The awg view uses servers, treating null as an empty list.
-        var entries = awg ? servers ?? new List<Dictionary<string, object>>() : HomeVlessServers();
+        var entries = awg ? servers ?? new List<Dictionary<string, object>>() : api.AccountAccess?.VlessServers() ?? new List<Dictionary<string, object>>();
         await System.Threading.Tasks.Task.WhenAll(entries.Select(x => PingHomeRow(x, awg, generation, false)));
     }
     async Task PingProtocolServers(List<Dictionary<string, object>> entries, System.Windows.Controls.Button button)
@@ -70,7 +70,7 @@ namespace ZentaTra
         if (e.Mode != Microsoft.Win32.PowerModes.Resume || !connected) return;
         // Waits 3.5 seconds after resume before checking the tunnel.
         await System.Threading.Tasks.Task.Delay(3500);
-        await MonitorTunnel();
+        await MonitorTunnelAsync();
     }
     async void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
     {
@@ -90,8 +90,8 @@ namespace ZentaTra
         connectionGeneration++;
         try
         {
-            // Any exception from Deactivate is ignored, so exit still proceeds.
-            await System.Threading.Tasks.Task.Run(() => api.Deactivate());
+            // Any exception from Disconnect is ignored, so exit still proceeds.
+            await System.Threading.Tasks.Task.Run(() => tunnel.Disconnect());
         }
         catch { }
         allowExit = true;
@@ -108,7 +108,7 @@ namespace ZentaTra
         // the home latencies (every 30th) and the availability refresh (every 60th).
         UpdateElapsed(); RefreshVisibleLatency(); monitorTick++;
         if (monitorTick % 30 == 0) RefreshHomeLatencies();
-        if (monitorTick % 3 == 0) await MonitorTunnel();
+        if (monitorTick % 3 == 0) await MonitorTunnelAsync();
         if (monitorTick % 60 == 0) await RefreshServerAvailability();
     }
 }
