@@ -86,12 +86,12 @@ namespace ZentaTra
             }
             finally
             {
-                // Cleared even after an exception. On success Home runs twice: once in try and
-                // once here when the window is visible and sessionReady.
+                // Cleared even after an exception; the connection card is then repainted without
+                // a full Home, which would remove the toast.
                 changingConnection = false;
                 if (IsVisible && sessionReady)
                 {
-                    Home();
+                    RefreshHomeConnectionStatus();
                 }
             }
         }

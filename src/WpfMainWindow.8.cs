@@ -24,14 +24,14 @@ sealed partial class WpfMainWindow:Window{
  /// updateCheckRunning blocks overlapping checks. A null manifest means no update. The finally
  /// block releases changingConnection only if this call took it.
  /// </summary>
- async Task CheckForUpdates(bool manual){if(updateCheckRunning)return;updateCheckRunning=true;bool connectionLocked=false;try{try{UpdateManifest manifest=await UpdateManager.CheckAsync();if(manifest==null){if(manual)MessageBox.Show("Установлена последняя версия ZentaTra.","Обновления",MessageBoxButton.OK,MessageBoxImage.Asterisk);return;}string prompt="Доступна версия "+manifest.version+".\n\n"+(manifest.notes??"")+"\n\nСкачать и установить обновление?";
+ async Task CheckForUpdates(bool manual){if(updateCheckRunning)return;updateCheckRunning=true;bool connectionLocked=false,loading=false;try{try{UpdateManifest manifest=await UpdateManager.CheckAsync();if(manifest==null){if(manual)MessageBox.Show("Установлена последняя версия ZentaTra.","Обновления",MessageBoxButton.OK,MessageBoxImage.Asterisk);return;}string prompt="Доступна версия "+manifest.version+".\n\n"+(manifest.notes??"")+"\n\nСкачать и установить обновление?";
 // Installing is refused while a switch or reconnect runs. Bumping connectionGeneration makes a
 // Restore that captured the old value skip keeping the running tunnel.
-if(MessageBox.Show(prompt,"Обновление ZentaTra",MessageBoxButton.YesNo,MessageBoxImage.Asterisk)!=MessageBoxResult.Yes)return;Loading("Скачиваем и проверяем обновление…");string installer=await UpdateManager.DownloadAsync(manifest);if(changingConnection||reconnecting)throw new InvalidOperationException("Дождитесь завершения переключения VPN и повторите установку.");changingConnection=true;connectionLocked=true;connectionGeneration++;
+if(MessageBox.Show(prompt,"Обновление ZentaTra",MessageBoxButton.YesNo,MessageBoxImage.Asterisk)!=MessageBoxResult.Yes)return;Loading("Скачиваем и проверяем обновление…");loading=true;string installer=await UpdateManager.DownloadAsync(manifest);if(changingConnection||reconnecting)throw new InvalidOperationException("Дождитесь завершения переключения VPN и повторите установку.");changingConnection=true;connectionLocked=true;connectionGeneration++;
 // The tunnel is stopped off the UI thread before the installer starts, and
 // allowExit is set before Shutdown. On failure the message is shown only for manual checks, and
-// the session view comes back.
-if(connected){await Task.Run(()=>tunnel.Disconnect());connected=false;connectedSince=null;connectionState="disconnected";}UpdateManager.StartInstaller(installer);allowExit=true;tray.Visible=false;Application.Current.Shutdown();}catch(Exception a){Diagnostics.Write("Update",a);if(manual)MessageBox.Show(a.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Exclamation);ReturnToSessionView();}}
+// the session view comes back when the download screen replaced it.
+if(connected){await Task.Run(()=>tunnel.Disconnect());connected=false;connectedSince=null;connectionState="disconnected";}UpdateManager.StartInstaller(installer);allowExit=true;tray.Visible=false;Application.Current.Shutdown();}catch(Exception a){Diagnostics.Write("Update",a);if(manual)MessageBox.Show(a.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Exclamation);if(loading)ReturnToSessionView();}}
 finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  /// <summary>
  /// stored[0] is the refresh token, [1] the device id and [2] an optional email. Fewer than two

@@ -230,6 +230,7 @@ namespace ZentaTra
             email.KeyDown += async delegate (object s, KeyEventArgs e) { if (e.Key == Key.Return) await send(); };
             card.Children.Add(submit);
             card.Children.Add(errorText);
+            card.Children.Add(UiPolish.Link("Вернуться ко входу", delegate { Login(""); }));
             ShowAuthCard(card, email);
         }
         /// <summary>
