@@ -3,8 +3,8 @@
  * window, and runs the diagnostic actions they trigger. Every page starts from Overlay, which adds
  * a dimmed layer to root, puts a sheet in it and returns the layer with its scrollable content
  * StackPanel stored in Tag; each page casts Tag and appends its rows. Settings reads the current
- * settings object and the secure store, then writes a new AppSettings through Save, and it opens
- * the other two pages. The diagnostics buttons disable themselves while their async work runs and
+ * settings object and the secure store, then saves the toggles through SaveSettingsAndRestart, and
+ * it opens the other two pages. The diagnostics buttons disable themselves while their async work runs and
  * re-enable in finally blocks.
  */
 using System;
