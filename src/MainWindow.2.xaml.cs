@@ -1,7 +1,7 @@
 /*
  * Holds the app-split settings handlers, the native monitor structures, and a TCP latency probe
- * that only uses physical adapters. SplitAdd and SplitRemove edit the in-memory path list.
- * SplitSave validates and stores that list, and if a tunnel is up it disconnects and reconnects.
+ * that only uses physical adapters. SplitSave validates and stores the program list of the
+ * app-split overlay, and if a tunnel is up it disconnects and reconnects.
  * DirectTcpLatency reads a server dictionary to get an IPv4 endpoint. It then times three TCP
  * connects, each bound to the physical uplink that currently routes to that address, and returns
  * their median or -1.
@@ -45,7 +45,7 @@ namespace ZentaTra
         /// exception, including one from the reconnect, is shown in a message box instead of
         /// escaping this async void handler.
         /// </summary>
-        async void SplitSave(object s, RoutedEventArgs e)
+        async void SplitSave(CheckBox enabled, IEnumerable<string> values)
         {
             try
             {
@@ -78,15 +78,6 @@ namespace ZentaTra
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, "ZentaTra", MessageBoxButton.OK, MessageBoxImage.Exclamation); }
         }
-        /// <summary>
-        /// Only existing .exe files can be picked. A path already in the list, compared
-        /// case-insensitively, is not added twice.
-        /// </summary>
-        void SplitAdd(object s,RoutedEventArgs e){var dialog=new Microsoft.Win32.OpenFileDialog{Title="Выберите приложение",Filter="Приложения (*.exe)|*.exe",CheckFileExists=true};if(dialog.ShowDialog(this)==true&&!values.Any(x=>String.Equals(x,dialog.FileName,StringComparison.OrdinalIgnoreCase)))values.Add(dialog.FileName);}
-        /// <summary>
-        /// Does nothing when no list item is selected.
-        /// </summary>
-        void SplitRemove(object s,RoutedEventArgs e){var selected=list.SelectedItem as string;if(selected!=null)values.Remove(selected);}
         #region Native work area
 
         /// <summary>

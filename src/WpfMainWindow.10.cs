@@ -24,6 +24,7 @@ namespace ZentaTra
     {
         sealed partial class EnterToSend
         {
+            public Func<Task> send;
             /// <summary>
             /// Only the Return key sends; other keys pass through without effect.
             /// </summary>

@@ -74,7 +74,7 @@ namespace ZentaTra
                     // not a fresh connect. Only the idle states reach ConnectAsync.
                     if(connected||connectionState=="connecting"||connectionState=="error") Disconnect();
                     else await ConnectAsync(false);
-                }finally{reconnecting=false;Render(true);}
+                }finally{reconnecting=false;Home();}
             },108);toggleButton.Width=108;toggleButton.Content=PowerIcon(34,ringBrush);toggleButton.BorderBrush=Brushes.Transparent;toggleButton.BorderThickness=new Thickness(0);toggleButton.Template=RingButtonTemplate();toggleButton.HorizontalAlignment=System.Windows.HorizontalAlignment.Center;toggleButton.VerticalAlignment=System.Windows.VerticalAlignment.Center;
             // The 108 px button matches the 108 px disc exactly, so the whole visible orb can be
             // clicked.

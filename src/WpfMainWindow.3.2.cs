@@ -52,7 +52,7 @@ namespace ZentaTra
         /// counter wraps to negative after int.MaxValue ticks, and since C# % keeps the sign of the
         /// dividend, both checks still fire on exact multiples.
         /// </summary>
-        private async void MonitorTimerTick(object s, EventArgs e) { UpdateElapsed(); RefreshVisibleLatency(); monitorTick++; if (monitorTick % 3 == 0) await MonitorTunnel(); if (monitorTick % 60 == 0) await RefreshServerAvailability(); }
+        private async void MonitorTimerTick(object s, EventArgs e) { UpdateElapsed(); RefreshVisibleLatency(); monitorTick++; if (monitorTick % 3 == 0) await MonitorTunnelAsync(); if (monitorTick % 60 == 0) await RefreshServerAvailability(); }
         /// <summary>
         /// Cached latencies are dropped on every show or hide, so values measured while hidden are
         /// never shown as current. The refresh is queued at Loaded priority so it runs after
@@ -71,7 +71,7 @@ namespace ZentaTra
         private static void ShutdownApplication(){Application.Current.Shutdown();}
         private void DisconnectAction1(){tunnel.Disconnect();}
         private void RefreshLatencyClick(object s,RoutedEventArgs e){RefreshServerLatency(selected,serverLatencyValue);}
-        private bool IsFavoriteServer(Dictionary<string,object> x){return IsFavorite(x);}
+        private bool IsFavoriteServer(Dictionary<string,object> x){return settings.FavoriteServers!=null&&settings.FavoriteServers.Contains(ServerPreferenceKey(x));}
         private string ReadIPv6ProtectionState1(){return tunnel.IPv6ProtectionState();}
         private TunnelSnapshot ReadSnapshot1(){return tunnel.Snapshot();}
         private static bool IsInterfaceUp(NetworkInterface x){return x.OperationalStatus==OperationalStatus.Up;}

@@ -84,11 +84,9 @@ namespace ZentaTra {
                 // Each row gets its own brush, so the hover handlers further down recolour only
                 // that row.
                 var rowBrush=new SolidColorBrush(normalColor);
-                // Choosing a row replaces the button content with plain display text and stores
-                // the choice as LastServer. Any exception from saving is caught, so the selection,
-                // configuration warm-up, popup close and Home() rebuild still happen when the save
-                // fails.
-                var entry = Btn("", rowBrush, (s,e) => { button.Content=Display(item); selected=item; settings.LastServer=Display(item); try{AppSettingsStore.Save(settings);}catch{}WarmConfiguration(item);popup.IsOpen=false;Home(); },62);
+                // Choosing a row closes the popup and switches to that server: Switch remembers
+                // it, and a live tunnel reconnects to it.
+                var entry = Btn("", rowBrush, (s,e) => { popup.IsOpen=false;_=Switch(item); },62);
                 entry.HorizontalContentAlignment=System.Windows.HorizontalAlignment.Stretch;entry.Padding=new Thickness(8,0,8,0);entry.Foreground=AvailabilityColor(item);
                 var content=new Grid();content.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(13)});content.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(33)});content.ColumnDefinitions.Add(new ColumnDefinition());
                 // The dot is matched by reference, so it appears only on the dictionary instance
@@ -169,6 +167,13 @@ namespace ZentaTra {
             // its popup is open leaves no listeners behind on the window.
             button.Click+=(s,e)=>popup.IsOpen=!popup.IsOpen;button.Unloaded+=(s,e)=>{PreviewMouseDown-=closeOnOutside;Deactivated-=closeOnDeactivate;LocationChanged-=closeOnWindowChange;SizeChanged-=closeOnSizeChange;};
             return new Grid{Children={button,popup}};
+        }
+        /// <summary>
+        /// Walks up the visual (or, for content elements, logical) tree from node to ancestor.
+        /// </summary>
+        static bool IsDescendantOf(DependencyObject node,DependencyObject ancestor) {
+            for(;node!=null&&ancestor!=null;node=node is Visual||node is System.Windows.Media.Media3D.Visual3D?VisualTreeHelper.GetParent(node):LogicalTreeHelper.GetParent(node))if(node==ancestor)return true;
+            return false;
         }
         /// <summary>
         /// Builds the key under which a custom name is stored. A non-empty code is trimmed and
