@@ -112,9 +112,9 @@ namespace ZentaTra
             var title = T(label,connecting?16.5:19.5,Text,FontWeights.Bold);title.TextWrapping=TextWrapping.NoWrap;title.TextTrimming=TextTrimming.CharacterEllipsis;title.VerticalAlignment=System.Windows.VerticalAlignment.Center;
             Grid.SetColumn(title,1);statusRow.Children.Add(title);
             textColumn.Children.Add(statusRow);
-            // There is no "error" branch here, so an error state shows the plain "not protected"
-            // subtitle, or "protected" if the connected flag is still set.
-            string secondState = connectionState == "switching" ? "Выбираем доступный сервер" : connectionState == "connecting" || connectionState == "waiting" ? "Ожидаем ответ сервера" : connectionState == "reconnecting" ? "Восстанавливаем соединение" : connectionState == "disconnecting" ? "Завершаем соединение" : connected ? "Соединение защищено" : "Соединение не защищено";
+            // A "warning" shows its reason. There is no "error" branch here, so an error state shows
+            // the plain "not protected" subtitle, or "protected" if the connected flag is still set.
+            string secondState = connectionState == "warning" && !string.IsNullOrEmpty(awgWarningReason) ? awgWarningReason : connectionState == "switching" ? "Выбираем доступный сервер" : connectionState == "connecting" || connectionState == "waiting" ? "Ожидаем ответ сервера" : connectionState == "reconnecting" ? "Восстанавливаем соединение" : connectionState == "disconnecting" ? "Завершаем соединение" : connected ? "Соединение защищено" : "Соединение не защищено";
             var stateInfo = T(secondState, 12.5, Muted, FontWeights.Normal);stateInfo.TextWrapping=TextWrapping.NoWrap;stateInfo.TextTrimming=TextTrimming.CharacterEllipsis;stateInfo.Margin=new Thickness(0,5,0,0);stateInfo.TextAlignment=TextAlignment.Center;
             // Центрируем точно под заголовком: блок текста растягиваем на фактическую ширину колонки.
             var statusInfoBlock = new StackPanel();

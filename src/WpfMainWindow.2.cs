@@ -210,7 +210,7 @@ namespace ZentaTra
                     // The three-second pause gives the network time to return before the tunnel
                     // status is queried.
                     await Task.Delay(3000);
-                    await RefreshStatusAsync();
+                    await MonitorTunnelAsync();
                     break;
             }
         }
