@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ZentaTra.Tests
+{
+    [Collection("data folder")]
+    public class StoreTests
+    {
+        static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTra");
+
+        [Fact]
+        public void SessionAndKnownAccountsRoundTripEncrypted() {
+            SecureStore.Clear();
+            KnownAccountStore.Forget("a@example.com"); KnownAccountStore.Forget("b@example.com");
+            KnownAccountStore.Remember(" B@Example.com "); KnownAccountStore.Remember("a@example.com"); KnownAccountStore.Remember("b@example.com"); KnownAccountStore.Remember(" ");
+            Assert.Equal(new[] { "b@example.com", "a@example.com" }, KnownAccountStore.Load());
+            KnownAccountStore.Forget("A@EXAMPLE.COM ");
+            Assert.Equal(new[] { "b@example.com" }, KnownAccountStore.Load());
+            SecureStore.Save("token1", "device1", "");
+            Assert.DoesNotContain("token1", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(Folder, "session.dat"))));
+            SecureStore.UpdateToken("token2", "fallback");
+            SecureStore.UpdateToken(" ", "fallback");
+            Assert.Equal(new[] { "token2", "device1", "b@example.com" }, SecureStore.Load());
+            SecureStore.Clear();
+            Assert.Null(SecureStore.Load());
+            SecureStore.UpdateToken("token3", "fallback");
+            Assert.Equal(new[] { "token3", "fallback", "b@example.com" }, SecureStore.Load());
+            for (int i = 0; i < 12; i++) KnownAccountStore.Remember("u" + i + "@example.com");
+            Assert.Equal(Enumerable.Range(2, 10).Reverse().Select(i => "u" + i + "@example.com"), KnownAccountStore.Load());
+            SecureStore.Clear();
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("null")]
+        [InlineData("{oops")]
+        [InlineData("{\"AutoConnect\":true}")]
+        public void SettingsFallBackToDefaults(string file) {
+            string path = Path.Combine(Folder, "settings.json");
+            Directory.CreateDirectory(Folder);
+            if (file == null) File.Delete(path); else File.WriteAllText(path, file);
+            var settings = AppSettingsStore.Load();
+            Assert.Equal(new object[] { true, true, "light", file != null && file.Contains("AutoConnect"), false },
+                new object[] { settings.KillSwitch, settings.CloseToTray, settings.Theme, settings.AutoConnect, settings.AutoStart });
+        }
+
+        [Fact]
+        public void DiagnosticsHideSecretsAndKeepOneCodePerError() {
+            Diagnostics.Write("redaction test", new InvalidOperationException("login Anna.K@Example.org failed", new Exception("Authorization: Bearer eyJ.abc-1== token=secret1; password: hunter2")));
+            string code = Diagnostics.LastErrorCode;
+            Assert.Matches("^PV-[0-9A-F]{8}$", code);
+            string line = File.ReadAllLines(Diagnostics.FilePath).Last(x => x.Contains("| redaction test |"));
+            Assert.EndsWith("| redaction test | code=" + code + "; InvalidOperationException: login [email] failed <- Exception: Authorization: Bearer [hidden] token=[hidden]; password=[hidden]", line);
+            Diagnostics.Write("redaction test", new InvalidOperationException("login bob@example.com failed", new Exception("Authorization: Bearer other token=other; password: other")));
+            Assert.Equal(code, Diagnostics.LastErrorCode);
+            Diagnostics.Write("another area", new InvalidOperationException("login bob@example.com failed"));
+            Assert.NotEqual(code, Diagnostics.LastErrorCode);
+        }
+    }
+}
