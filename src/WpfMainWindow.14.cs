@@ -75,7 +75,7 @@ namespace ZentaTra
                     await Task.Run(StopTunnel);
                     connected = false;
                     connectedSince = null;
-                    await ConnectSelectedServer(true);
+                    await ConnectAsync(true);
                 }
                 Home();
                 ShowToast("Настройки сохранены");
