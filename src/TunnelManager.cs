@@ -40,7 +40,7 @@ namespace ZentaTra {
         const string RunningState="running";
         readonly object sync=new object();
         readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=2097152};
-        /// <summary>The configuration this instance started; null until Connect, then the one the engine reports.</summary>
+        /// <summary>The configuration this instance started, or the one the engine ran when this instance first looked.</summary>
         string configuration;
 
         public void Connect(string configuration){
@@ -60,8 +60,9 @@ namespace ZentaTra {
                 try{ report=Status(out text); }
                 catch(Exception error){ return new TunnelSnapshot{HealthState="degraded",Error=error.Message}; }
                 var s=new TunnelSnapshot{Running=Flag(report,"running"),GuardActive=Flag(report,"guard_active"),InterfaceReady=Flag(report,"interface_ready"),
-                    HasStatistics=Flag(report,"has_statistics"),HealthState=Text(report,"health","ok"),EndpointIP=Text(report,"endpoint_ip",""),Error=Text(report,"error",""),
+                    HasStatistics=Flag(report,"has_statistics"),EndpointIP=Text(report,"endpoint_ip",""),Error=Text(report,"error",""),
                     HandshakeUnix=Number(report,"handshake_unix"),RxBytes=Number(report,"rx_bytes"),TxBytes=Number(report,"tx_bytes")};
+                s.HealthState=Text(report,"health",s.GuardActive&&!s.Running?"blocked":"ok");
                 if(s.HandshakeUnix>0) s.HandshakeAgeSeconds=Math.Max(0,DateTimeOffset.UtcNow.ToUnixTimeSeconds()-s.HandshakeUnix);
                 if(configuration==null) configuration=Text(report,"configuration",null);
                 s.IsVless=VlessProfile.IsRuntimeConfiguration(configuration);
