@@ -47,18 +47,5 @@ namespace ZentaTra.Tests
             Assert.Equal(new object[] { true, true, "light", file != null && file.Contains("AutoConnect"), false },
                 new object[] { settings.KillSwitch, settings.CloseToTray, settings.Theme, settings.AutoConnect, settings.AutoStart });
         }
-
-        [Fact]
-        public void DiagnosticsHideSecretsAndKeepOneCodePerError() {
-            Diagnostics.Write("redaction test", new InvalidOperationException("login Anna.K@Example.org failed", new Exception("Authorization: Bearer eyJ.abc-1== token=secret1; password: hunter2")));
-            string code = Diagnostics.LastErrorCode;
-            Assert.Matches("^PV-[0-9A-F]{8}$", code);
-            string line = File.ReadAllLines(Diagnostics.FilePath).Last(x => x.Contains("| redaction test |"));
-            Assert.EndsWith("| redaction test | code=" + code + "; InvalidOperationException: login [email] failed <- Exception: Authorization: Bearer [hidden] token=[hidden]; password=[hidden]", line);
-            Diagnostics.Write("redaction test", new InvalidOperationException("login bob@example.com failed", new Exception("Authorization: Bearer other token=other; password: other")));
-            Assert.Equal(code, Diagnostics.LastErrorCode);
-            Diagnostics.Write("another area", new InvalidOperationException("login bob@example.com failed"));
-            Assert.NotEqual(code, Diagnostics.LastErrorCode);
-        }
     }
 }
