@@ -38,12 +38,17 @@ namespace ZentaTra.Tests
         public void Dispose() { try { process.Kill(); } catch { } process.Dispose(); }
     }
 
-    public class AccountServerTests : IClassFixture<AccountServer>
+    // One stand-in for every class that reaches it through the engine, which reads its address and tunnel state folder from the environment.
+    [CollectionDefinition("engine")]
+    public class EngineCollection : ICollectionFixture<AccountServer> { }
+
+    [Collection("engine")]
+    public class AccountServerTests
     {
         readonly AccountServer server;
         public AccountServerTests(AccountServer server) { this.server = server; }
 
-        static string NewEmail() => "u" + Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.org";
+        internal static string NewEmail() => "u" + Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.org";
 
         [Fact]
         public async Task AccountJobsRunEndToEnd()
@@ -59,13 +64,6 @@ namespace ZentaTra.Tests
             Assert.Equal(new[] { "nl-ams", "de-fra" }, keys.Select(k => (string)k["server"]));
             var vless = api.AccountAccess.VlessServers();
             Assert.Equal(new[] { "nl-ams 198.51.100.10:443", "fi-hel 203.0.113.30:8443" }, vless.Select(v => v["server"] + " " + v["server_ip"] + ":" + v["server_port"]));
-
-            string awg = await api.Configuration(keys[0]["id"]);
-            Assert.Contains("Endpoint = 198.51.100.10:51820", awg);
-            string split = SplitTunnel.Apply(awg, new SplitTunnelSettings { Enabled = true, Mode = "only", Entries = "10.1.0.0/16" }, (string)keys[0]["server_ip"]);
-            Assert.Contains("AllowedIPs = 10.1.0.0/16", split);
-            string profile = await api.VlessConfiguration(vless[1]);
-            Assert.Contains("\"endpoint_ip\":\"203.0.113.30\"", VlessProfile.Build(profile, null, true, vless[1], new string[0]));
 
             string first = api.RefreshToken;
             await api.Refresh(first);

@@ -1,22 +1,54 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZentaTra.Tests
 {
     // Runs the SyvevexEngine stand-in copied beside the tests, its tunnel state in a temporary folder.
+    [Collection("engine")]
     public class TunnelManagerTests : IDisposable
     {
         const string Awg = "[Interface]\nPrivateKey = k\nAddress = 10.8.0.2/32\n\n[Peer]\nPublicKey = p\nAllowedIPs = 0.0.0.0/0, ::/0\nEndpoint = 203.0.113.5:51820\n";
         readonly string state = Path.Combine(Path.GetTempPath(), "ZentaTra.Tests.engine." + Guid.NewGuid().ToString("N"));
 
-        public TunnelManagerTests() { Environment.SetEnvironmentVariable("ZENTATRA_ENGINE_STATE", state); }
+        readonly AccountServer server;
+
+        public TunnelManagerTests(AccountServer server) { this.server = server; Environment.SetEnvironmentVariable("ZENTATRA_ENGINE_STATE", state); }
         public void Dispose() { try { Directory.Delete(state, true); } catch (IOException) { } }
 
         static string Vless() {
             var server = new Dictionary<string, object> { { "server_ip", "198.51.100.7" }, { "expires_at", DateTimeOffset.UtcNow.AddDays(1).ToString("O") } };
             return VlessProfile.Build("{\"outbounds\":[{\"tag\":\"proxy\",\"protocol\":\"vless\"}]}", null, true, server, new string[0]);
+        }
+
+        // ConnectAsync's two paths with the kill switch on and split tunnelling off, then a switch to the VLESS server the window finds again by id.
+        [Fact]
+        public async Task ConnectRunsTheAccountsServersThroughTheEngine() {
+            string email = AccountServerTests.NewEmail();
+            var api = new ApiClient(); var split = new SplitTunnelSettings(); var tunnel = new TunnelManager();
+            await api.Register(email, "connect-pass1", null);
+            await api.VerifyEmail(email, server.Code(email, "verify"));
+            await api.Login(email, "connect-pass1", "device-c");
+            var all = await api.Servers(); var key = all[0];
+            all.AddRange(api.AccountAccess.VlessServers());
+            string awg = SplitTunnel.Apply(await api.Configuration(key["id"]), split, (string)key["server_ip"]);
+            tunnel.Connect(KillSwitchPolicy.Apply(awg, true, split));
+            var s = tunnel.Snapshot();
+            Assert.True(s.Running && s.GuardActive && !s.IsVless);
+            Assert.Equal(key["server_ip"], s.EndpointIP);
+
+            tunnel.Disconnect();
+            var vless = api.AccountAccess.VlessServers().Single(x => x["id"].Equals(all.Last()["id"]));
+            Assert.True(VlessProfile.IsVless(vless) && AccountAccess.AccessActive(vless));
+            tunnel.Connect(VlessProfile.Build(await api.VlessConfiguration(vless), split, true, vless, all.Select(x => x.TryGetValue("server_ip", out var ip) ? Convert.ToString(ip) : "").Where(x => x != "")));
+            s = tunnel.Snapshot();
+            Assert.True(s.VerifiedReady && s.GuardActive);
+            Assert.Equal("203.0.113.30", s.EndpointIP);
+            tunnel.Disconnect();
+            Assert.False(tunnel.Snapshot().Running);
         }
 
         [Fact]
