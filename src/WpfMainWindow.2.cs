@@ -127,7 +127,7 @@ namespace ZentaTra
             // is queued at Loaded priority so it runs after the rebuilt layout is in place.
             IsVisibleChanged+=delegate{InvalidateLatencies();if(IsVisible){RefreshHomeConnectionStatus();Dispatcher.BeginInvoke(new Action(delegate{RefreshHomeLatencies();RefreshVisibleLatency();}),System.Windows.Threading.DispatcherPriority.Loaded);}};
             // Each rotated refresh token is saved together with the current deviceId, which
-            // Restore sets from the refreshed session.
+            // Restore sets from the stored session.
             api.RefreshTokenChanged=new Action<string>(delegate(string t){SecureStore.UpdateToken(t,deviceId);});
             Loaded+=Window_Loaded;
         }
@@ -195,10 +195,10 @@ namespace ZentaTra
             {
                 case Microsoft.Win32.PowerModes.Suspend:
                     // On suspend the generation counter is bumped and pending latency work is
-                    // cancelled, and the state is marked disconnected so stale results are not
-                    // trusted after waking.
+                    // cancelled, and a live tunnel is marked waiting (otherwise disconnected), so
+                    // the monitor confirms it again after waking instead of trusting stale results.
                     connectionGeneration++;latencyCancellation.Cancel();
-                    connectionState="disconnected";
+                    connectionState=connected?"waiting":"disconnected";
                     break;
                 case Microsoft.Win32.PowerModes.Resume:
                     // A fresh token source is required because the one cancelled on suspend stays

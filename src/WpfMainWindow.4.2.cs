@@ -42,6 +42,8 @@ namespace ZentaTra {
    } catch(Exception e){ Diagnostics.Write("Restore session",e); if(IsRevokedSession(e)){ SecureStore.Clear(); deviceId=null; Login("Старая сессия отозвана. Войдите один раз для её обновления."); } else Login("Не удалось связаться с сервером. Проверьте интернет и повторите вход.");}
   }
   void Login(string notice="") {
+   // A sign-in after the offline view's account switch must not keep its exit permission.
+   allowExit=false;
    // The existing device id is kept when there is one. A new one is generated only when none is
    // set, for example after a revoked session cleared it.
    deviceId=deviceId??Guid.NewGuid().ToString("N"); var container=new StackPanel{MaxWidth=350};

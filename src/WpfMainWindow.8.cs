@@ -38,6 +38,8 @@ finally{if(connectionLocked)changingConnection=false;updateCheckRunning=false;}}
  /// entries goes to the sign-in form.
  /// </summary>
  async Task Restore(){sessionReady=false;Loading("Запуск ZentaTra…");string[] stored=SecureStore.Load();if(stored==null||stored.Length<2){Login("");return;}deviceId=stored[1];if(stored.Length>2)KnownAccountStore.Remember(stored[2]);
+ // The offline view's buttons set allowExit; a restored session clears it, so closing hides again.
+ allowExit=false;
  try{if(string.IsNullOrEmpty(api.AccessToken))await api.Refresh(stored[0]);
  // Writes back the current api.RefreshToken with the device id, and an empty string when no email
  // was stored.

@@ -17,7 +17,7 @@ namespace ZentaTra {
     internal sealed partial class WpfMainWindow {
         /// <summary>
         /// The theme toggle takes effect at once through its Checked and Unchecked handlers; the
-        /// other toggles only take effect when the save button builds a new settings object.
+        /// other toggles only take effect when the save button stores them in the settings object.
         /// </summary>
         private void OpenSettings() {
             var overlay=Overlay("Настройки",690,true);
