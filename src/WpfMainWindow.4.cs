@@ -65,7 +65,7 @@ namespace ZentaTra {
             button.Content=grid;button.HorizontalContentAlignment=System.Windows.HorizontalAlignment.Stretch;button.Padding=new Thickness(8,0,7,0);
             // Latency is measured only once the button is loaded into the visual tree, so the
             // result has a live label to write into.
-            if(selected!=null)button.Loaded+=(s,e)=>RefreshServerLatency(selected,serverLatencyValue);
+            var pickerLatency=serverLatencyValue;if(selected!=null)button.Loaded+=(s,e)=>RefreshServerLatency(selected,pickerLatency);
             // The label was first created with Country(selected) so that the shared styling
             // applies. It is then switched to the local custom name, and the tooltip keeps the
             // full display name.
