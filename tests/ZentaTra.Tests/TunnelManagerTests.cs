@@ -81,6 +81,19 @@ namespace ZentaTra.Tests
             Assert.False(s.Running || s.GuardActive);
         }
 
+        // The diagnostics page's repair: the running tunnel and its Kill Switch guard are stopped, the routes recorded around it.
+        [Fact]
+        public void RepairStopsTheTunnelAndItsGuard() {
+            var tunnel = new TunnelManager();
+            tunnel.Connect(KillSwitchPolicy.Apply(Awg, true, null));
+            Assert.Equal("весь IPv6 идёт через туннель, Kill Switch активен", tunnel.IPv6ProtectionState());
+            var result = tunnel.RepairNetwork();
+            Assert.True(result.ServiceWasRunning && result.ServiceStopped);
+            Assert.Contains("запущен, сервер 203.0.113.5", result.RoutesBefore);
+            Assert.Contains("Туннель: остановлен", result.RoutesAfter);
+            Assert.Equal("VPN не подключён, IPv6 идёт напрямую", tunnel.IPv6ProtectionState());
+        }
+
         [Fact]
         public void EngineErrorTextBecomesTheExceptionMessage() {
             var error = Assert.Throws<InvalidOperationException>(() => new TunnelManager().Connect("[Peer]\nEndpoint = 203.0.113.5:51820\n"));
