@@ -117,7 +117,7 @@ namespace ZentaTra
             Closed+=delegate{Microsoft.Win32.SystemEvents.PowerModeChanged-=new Microsoft.Win32.PowerModeChangedEventHandler(PowerModeChanged);};
             // DispatcherTimer does not wait for the async handler, so a refresh that takes longer
             // than a second can overlap the next tick.
-            statusTimer.Tick+=async delegate{await RefreshStatusAsync();};statusTimer.Start();
+            statusTimer.Tick+=WindowTimer_Tick;statusTimer.Start();
             NetworkChange.NetworkAddressChanged+=LatencyNetworkChanged;
             NetworkChange.NetworkAvailabilityChanged+=LatencyAvailabilityChanged;
             // Cancelling latencyCancellation on close stops measurements still running after the

@@ -213,17 +213,5 @@ namespace ZentaTra
             catch (Exception ex) { Diagnostics.Write("Tunnel monitor", ex); }
             finally { monitoring = false; }
         }
-
-        /// <summary>
-        /// One status timer tick: elapsed time and visible latency on every call, the tunnel monitor
-        /// every third call, home latencies every thirtieth and server availability every sixtieth.
-        /// </summary>
-        private async Task RefreshStatusAsync()
-        {
-            UpdateElapsed(); RefreshVisibleLatency(); monitorTick++;
-            if (monitorTick % 30 == 0) RefreshHomeLatencies();
-            if (monitorTick % 3 == 0) await MonitorTunnelAsync();
-            if (monitorTick % 60 == 0) await RefreshServerAvailability();
-        }
     }
 }
