@@ -586,8 +586,7 @@ namespace ZentaTra {
             homeGeneration++;
             homePings = new Dictionary<string, TextBlock>();
             bool awg = homeProtocolView == "awg";
-            var entries = awg ? servers ?? new List<Dictionary<string, object>>()
-                : api.AccountAccess?.VlessServers() ?? new List<Dictionary<string, object>>();
+            var entries = awg ? servers ?? new List<Dictionary<string, object>>() : HomeVlessServers();
             foreach (var entry in entries) { entry["_rs_id"] = HomeRowId(entry, awg); }
             Clear();
             var content = new StackPanel { Margin = new Thickness(14) };
@@ -631,8 +630,14 @@ namespace ZentaTra {
         /// </summary>
         private List<Dictionary<string, object>> AllAccountServers() {
             var all = new List<Dictionary<string, object>>(servers ?? new List<Dictionary<string, object>>());
-            if (api.AccountAccess != null) { all.AddRange(api.AccountAccess.VlessServers()); }
+            all.AddRange(HomeVlessServers());
             return all;
+        }
+        /// <summary>
+        /// The servers of the account's VLESS subscriptions; empty before the catalog is loaded.
+        /// </summary>
+        private List<Dictionary<string, object>> HomeVlessServers() {
+            return api.AccountAccess?.VlessServers() ?? new List<Dictionary<string, object>>();
         }
         /// <summary>
         /// Key of a home row in homePings and in the saved manual orders.

@@ -33,7 +33,7 @@ namespace ZentaTra
         var awg = homeProtocolView == "awg";
         var generation = homeGeneration;
         // The awg view uses servers, treating null as an empty list.
-        var entries = awg ? servers ?? new List<Dictionary<string, object>>() : api.AccountAccess?.VlessServers() ?? new List<Dictionary<string, object>>();
+        var entries = awg ? servers ?? new List<Dictionary<string, object>>() : HomeVlessServers();
         await System.Threading.Tasks.Task.WhenAll(entries.Select(x => PingHomeRow(x, awg, generation, false)));
     }
     async Task PingProtocolServers(List<Dictionary<string, object>> entries, System.Windows.Controls.Button button)
