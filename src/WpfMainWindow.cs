@@ -679,12 +679,9 @@ namespace ZentaTra {
             handle.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             handle.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             grid.Children.Add(handle);
-            Dictionary<string, object> flagEntity = server;
-            if (!awg) {
-                flagEntity = new Dictionary<string, object>(server);
-                flagEntity["key_code"] = V(server, "country_code", "");
-            }
-            FrameworkElement flag = CountryFlag(flagEntity);
+            // VLESS entries come from AccountAccess.VlessServers, which already copies country_code
+            // into key_code, the field CountryFlag reads.
+            FrameworkElement flag = CountryFlag(server);
             flag.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             Grid.SetColumn(flag, 1);
             grid.Children.Add(flag);
