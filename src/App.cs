@@ -211,14 +211,17 @@ namespace ZentaTra
         }
 
         /// <summary>
-        /// The full path of a local, existing .exe file (the rules of Validate); "" for anything else.
+        /// The full path of a local, existing .exe file; "" for anything else. Validate uses the same rules.
         /// </summary>
         public static string Identity(string path)
         {
             path = (path ?? "").Trim();
+            // Each path must be rooted, must not start with two backslashes (a network share),
+            // must end in .exe in any case, and must exist right now.
             if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal)
                 || !string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(path)) return "";
+                || !File.Exists(path))
+                return "";
             return Path.GetFullPath(path);
         }
 
@@ -238,11 +241,7 @@ namespace ZentaTra
                 throw new InvalidOperationException("Выберите хотя бы одно приложение для обхода VPN.");
             foreach (string path in result)
             {
-                // Each path must be rooted, must not start with two backslashes (a network share),
-                // must end in .exe in any case, and must exist right now.
-                if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal)
-                    || !string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase)
-                    || !File.Exists(path))
+                if (Identity(path) == "")
                 {
                     throw new InvalidOperationException("Файл приложения не найден: " + path);
                 }
