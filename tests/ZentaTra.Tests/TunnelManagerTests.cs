@@ -37,8 +37,9 @@ namespace ZentaTra.Tests
             string awg = SplitTunnel.Apply(await api.Configuration(key["id"]), split, (string)key["server_ip"]);
             tunnel.Connect(KillSwitchPolicy.Apply(awg, true, split));
             var s = tunnel.Snapshot();
-            Assert.True(s.Running && s.GuardActive && !s.IsVless);
+            Assert.True(s.Running && s.GuardActive && s.HasStatistics && !s.IsVless && s.HandshakeAgeSeconds >= 0);
             Assert.Equal(key["server_ip"], s.EndpointIP);
+            Assert.Null(TunnelHealth.AwgWarningReason(s, DateTimeOffset.UtcNow));
 
             tunnel.Disconnect();
             var vless = api.AccountAccess.VlessServers().Single(x => x["id"].Equals(all.Last()["id"]));
@@ -49,16 +50,6 @@ namespace ZentaTra.Tests
             Assert.Equal("203.0.113.30", s.EndpointIP);
             tunnel.Disconnect();
             Assert.False(tunnel.Snapshot().Running);
-        }
-
-        [Fact]
-        public void AwgConnectRunsWithTheConfigurationsEndpoint() {
-            var tunnel = new TunnelManager();
-            tunnel.Connect(KillSwitchPolicy.Apply(Awg, true, null));
-            var s = tunnel.Snapshot();
-            Assert.True(s.Running && s.GuardActive && s.HasStatistics && !s.IsVless && s.HandshakeAgeSeconds >= 0);
-            Assert.Equal("203.0.113.5", s.EndpointIP);
-            Assert.Null(TunnelHealth.AwgWarningReason(s, DateTimeOffset.UtcNow));
         }
 
         [Fact]
