@@ -10,7 +10,8 @@ namespace ZentaTra.Tests
     [Collection("data folder")]
     public class StoreTests
     {
-        static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTra");
+        // Read in the test body: a static field would be set before the module initializer redirects the folder.
+        static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTra");
 
         [Fact]
         public void SessionAndKnownAccountsRoundTripEncrypted() {
