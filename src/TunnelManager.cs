@@ -45,7 +45,9 @@ namespace ZentaTra {
 
         public void Connect(string configuration){
             if(string.IsNullOrWhiteSpace(configuration)) throw new ArgumentException("Пустая конфигурация туннеля.");
-            lock(sync){ Run("/tunnel-connect",configuration,60000); this.configuration=configuration; }
+            // The application bypass list goes with the configuration: empty when the page is off, Validate's message when it no longer holds.
+            var applications=ApplicationSplitStore.Validate(ApplicationSplitStore.Load());
+            lock(sync){ Run("/tunnel-connect",json.Serialize(new Dictionary<string,object>{{"configuration",configuration},{"applications",applications}}),60000); this.configuration=configuration; }
         }
         public void Disconnect(){
             lock(sync){

@@ -91,7 +91,7 @@ internal sealed partial class WpfMainWindow : Window {
     try{await System.Threading.Tasks.Task.Run(() => tunnel.Disconnect());}catch(Exception ex){Diagnostics.Write("Logout disconnect",ex);MessageBox.Show("Аккаунт отключён, но VPN/защиту не удалось остановить. Повторите отключение VPN.");}
     await logoutRequest;
     // Every piece of session and server state is reset before returning to the login view.
-    connected=false;connectedSince=null;lastConfig=null;servers.Clear();selected=null;deviceId=null;changingConnection=false;Login("");
+    connected=false;connectedSince=null;lastConfig=null;connectionState="disconnected";awgWarningReason=null;servers.Clear();selected=null;deviceId=null;changingConnection=false;Login("");
   }
   private async void OnAutomaticLogout(object sender,RoutedEventArgs e){await Logout();}
   private async System.Threading.Tasks.Task Switch(Dictionary<string, object> value) {

@@ -3,7 +3,8 @@
  * /api "<request>" "<response>" forwards {method,path,body,token} over HTTP to <server>api/v1/<path>
  * and writes {status,data}; /downloadupdate "<relative path>" "<destination>" fetches <server><path>.
  * <server> is ZENTATRA_SERVER_URL (default http://127.0.0.1:8787/). The tunnel verbs keep the
- * connected configuration and a plain device state (endpoint, routes, guard, handshake, counters)
+ * connected configuration ({configuration,applications} request), the bypass applications it was
+ * handed and a plain device state (endpoint, routes, guard, handshake, counters)
  * in tunnel.json under ZENTATRA_ENGINE_STATE (default LocalApplicationData/ZentaTra/engine).
  * Errors go to stderr with exit code 1.
  */
@@ -29,7 +30,7 @@ static class Program {
             switch(args[0]){
                 case "/api": Api(args[1],args[2]); break;
                 case "/downloadupdate": Download(args[1],args[2]); break;
-                case "/tunnel-connect": Connect(File.ReadAllText(args[1],Encoding.UTF8)); break;
+                case "/tunnel-connect": Connect(Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(args[1],Encoding.UTF8))); break;
                 case "/tunnel-disconnect": if(File.Exists(StateFile())) File.Delete(StateFile()); break;
                 case "/tunnel-status": WriteAtomic(args[2],Json.Serialize(Status())); break;
                 default: throw new ArgumentException("Неизвестная команда "+args[0]);
@@ -76,10 +77,11 @@ static class Program {
         return Path.Combine(folder,"tunnel.json");
     }
 
-    /// <summary>Checks the configuration, takes the device state from it and starts with a first handshake.</summary>
-    static void Connect(string configuration){
+    /// <summary>Checks the request's configuration, takes the device state from it, records the bypass applications (routing nothing) and starts with a first handshake.</summary>
+    static void Connect(Dictionary<string,object> request){
+        string configuration=Convert.ToString(request["configuration"]);
         var state=configuration.TrimStart().StartsWith("{")?Vless(configuration):Awg(configuration);
-        state["configuration"]=configuration;
+        state["configuration"]=configuration; state["applications"]=Strings(request,"applications");
         state["handshake_unix"]=DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         state["tx_bytes"]=InitiationBytes; state["rx_bytes"]=ResponseBytes;
         WriteAtomic(StateFile(),Json.Serialize(state));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -61,6 +62,29 @@ namespace ZentaTra.Tests
             Assert.Equal("198.51.100.7", restarted.EndpointIP);
             new TunnelManager().Connect(Vless());
             Assert.False(first.Snapshot().VerifiedReady);
+        }
+
+        // The applications page's saved list reaches the engine with every connect; with the page off none does, and a list that no longer validates stops the connect.
+        [Fact]
+        public void ConnectHandsTheSavedBypassListToTheEngine() {
+            string app = Path.Combine(state, "Bypass.exe"); Directory.CreateDirectory(state); File.WriteAllText(app, "");
+            try {
+                ApplicationSplitStore.Save(new ApplicationSplitSettings { Enabled = true, Applications = app });
+                new TunnelManager().Connect(Awg);
+                Assert.Equal(new[] { app }, EngineApplications());
+                File.Delete(app);
+                Assert.Equal("Файл приложения не найден: " + app, Assert.Throws<InvalidOperationException>(() => new TunnelManager().Connect(Awg)).Message);
+                ApplicationSplitStore.Save(new ApplicationSplitSettings { Enabled = false, Applications = app });
+                new TunnelManager().Connect(Awg);
+                Assert.Empty(EngineApplications());
+            } finally { ApplicationSplitStore.Save(new ApplicationSplitSettings { Enabled = false, Applications = "" }); }
+        }
+
+        // The engine's own /tunnel-status report.
+        IEnumerable<object> EngineApplications() {
+            string report = Path.Combine(state, "status.json");
+            using (var engine = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyvevexEngine.exe"), "/tunnel-status - \"" + report + "\"") { UseShellExecute = false })) engine.WaitForExit();
+            return ((System.Collections.IEnumerable)TestEnvironment.Json(File.ReadAllText(report))["applications"]).Cast<object>();
         }
 
         [Fact]
