@@ -89,8 +89,10 @@ namespace ZentaTra {
                     using(Process process=Process.Start(info)){
                         // After 25 seconds the helper is killed. The resulting message text is
                         // what the transient-failure filter below matches on.
+                        // Stderr is drained while the helper runs, so a full pipe cannot stall it.
+                        var errorOutput=process.StandardError.ReadToEndAsync();
                         if(!process.WaitForExit(25000)){ try{process.Kill();}catch{} throw new InvalidOperationException("Сервер ZentaTra не ответил вовремя."); }
-                        string error=process.StandardError.ReadToEnd().Trim();
+                        string error=errorOutput.Result.Trim();
                         // A non-zero exit is classified by stderr text. Socket-reset wording maps
                         // to a retry-later message, empty stderr maps to a generic one, and
                         // anything else goes to ApiFailurePolicy.Describe.

@@ -142,8 +142,9 @@ namespace ZentaTra {
                 File.WriteAllText(requestPath,request??"",new UTF8Encoding(false));
                 var info=new ProcessStartInfo(engine,verb+" \""+requestPath+"\" \""+responsePath+"\""){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,StandardErrorEncoding=Encoding.UTF8};
                 using(var process=Process.Start(info)){
+                    var errorOutput=process.StandardError.ReadToEndAsync();
                     if(!process.WaitForExit(timeout)){ try{process.Kill();}catch{} throw new InvalidOperationException("Модуль VPN не ответил вовремя."); }
-                    string error=process.StandardError.ReadToEnd().Trim();
+                    string error=errorOutput.Result.Trim();
                     if(process.ExitCode!=0) throw new InvalidOperationException(string.IsNullOrWhiteSpace(error)?"Модуль VPN завершился с ошибкой.":error);
                 }
                 return File.Exists(responsePath)?File.ReadAllText(responsePath,Encoding.UTF8):"";

@@ -136,10 +136,12 @@ namespace ZentaTra
                 {
                     // On timeout the process is killed and an error is thrown; a failed kill is
                     // ignored because the exception follows either way.
+                    // Stderr is drained while the engine runs, so a full pipe cannot stall it.
+                    var errorOutput = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit(timeoutMilliseconds)) { try { process.Kill(); } catch { } throw new InvalidOperationException("Сервер обновлений не ответил вовремя."); }
                     // Any stderr text becomes the exception message when the exit code is
                     // non-zero.
-                    var error = process.StandardError.ReadToEnd().Trim();
+                    var error = errorOutput.Result.Trim();
                     if (process.ExitCode != 0) throw new InvalidOperationException(string.IsNullOrWhiteSpace(error) ? "Не удалось скачать обновление ZentaTra." : error);
                 }
             });
