@@ -173,6 +173,9 @@ namespace ZentaTra {
                     }
                 }
             }catch(InvalidOperationException){ throw; }
+            // The account-change cancellation reaches the caller as it is; HttpClient's timeout
+            // (a TaskCanceledException) still becomes the network message.
+            catch(OperationCanceledException error) when(!(error is TaskCanceledException)){ throw; }
             catch(Exception error){throw new InvalidOperationException(NetworkFailureMessage(error),error);}
         }
 
