@@ -260,9 +260,12 @@ namespace ZentaTra
         /// An empty Mode is read as "only". If the file is missing or does not parse, the embedded
         /// defaults are written back, so later calls read the file. That Save is outside the try,
         /// so a write failure reaches the caller.
+        /// A file that exists but cannot be read (locked, access denied) gets the defaults for this
+        /// call only and is left as it is.
         /// </summary>
         public static SplitTunnelSettings Load()
         {
+            bool unreadable = false;
             try
             {
                 var result = new System.Web.Script.Serialization.JavaScriptSerializer()
@@ -273,10 +276,10 @@ namespace ZentaTra
                     return result;
                 }
             }
-            catch { }
+            catch (Exception error) { unreadable = error is UnauthorizedAccessException || error is IOException && File.Exists(FilePath); }
             // Первый запуск получает готовые параметры сборки; дальше пользователь может изменить их.
             var defaults = LoadDefaults();
-            Save(defaults);
+            if (!unreadable) Save(defaults);
             return defaults;
         }
 

@@ -35,6 +35,20 @@ namespace ZentaTra.Tests
             SecureStore.Clear();
         }
 
+        // A split-tunnel file that is there but cannot be read now gives the defaults and keeps the saved list; a missing one is seeded.
+        [Fact]
+        public void SplitSettingsKeepAFileThatCannotBeRead() {
+            string path = Path.Combine(Folder, "split-tunnel.json");
+            SplitTunnelStore.Save(new SplitTunnelSettings { Enabled = true, Mode = "bypass", Entries = "10.0.0.0/8" });
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(SplitTunnelStore.Load().Enabled);
+            var kept = SplitTunnelStore.Load();
+            Assert.Equal(new object[] { true, "bypass", "10.0.0.0/8" }, new object[] { kept.Enabled, kept.Mode, kept.Entries });
+            File.Delete(path);
+            Assert.Equal("only", SplitTunnelStore.Load().Mode);
+            Assert.True(File.Exists(path));
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData("null")]
