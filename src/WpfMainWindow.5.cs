@@ -159,9 +159,11 @@ namespace ZentaTra
         {
             // Choosing a server while connected is a switch. changingConnection is held for the
             // whole switch so the monitor, recovery and Toggle stay out while the old tunnel stops
-            // and the new one starts. While disconnected, choosing a server also connects.
+            // and the new one starts. While disconnected, choosing a server also connects, under the
+            // same flag; a choice made while another change or a recovery runs is ignored.
+            if(changingConnection||reconnecting) return;
             bool switchConnection=connected;
-            if(switchConnection) changingConnection=true;
+            changingConnection=true;
             var accessLabel=FindName("subLabel") as TextBlock;
             var accessBar=FindName("subBar") as ProgressBar;
             if(accessLabel!=null) accessLabel.Text="Доступы · …";
@@ -208,7 +210,7 @@ namespace ZentaTra
             }
             finally
             {
-                if(switchConnection) changingConnection=false;
+                changingConnection=false;
             }
         }
 
