@@ -59,6 +59,8 @@ namespace ZentaTra {
    var loginDevice=deviceId;
    Func<Task> submit=async delegate()
    {
+    // Return in either box must not start a second login while the button is disabled.
+    if(!login.IsEnabled)return;
     // Only the email is checked for whitespace. The password is checked for emptiness alone, so a
     // password made only of spaces is accepted.
     if(string.IsNullOrWhiteSpace(email.Text)||string.IsNullOrEmpty(password.Password)){errorText.Text="Введите почту и пароль";return;}
@@ -94,6 +96,7 @@ namespace ZentaTra {
    var errorText=new TextBlock{Foreground=System.Windows.Media.Brushes.IndianRed,TextWrapping=TextWrapping.Wrap,FontSize=13,MinHeight=20};container.Children.Add(errorText);
    var submit=new Button{Content="Зарегистрироваться",Height=42,Padding=new Thickness(12,0,12,0),FontWeight=FontWeights.Bold,Background=(System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#ff7a00"),Foreground=System.Windows.Media.Brushes.White,BorderThickness=new Thickness(0),Margin=new Thickness(0,8,0,14),Cursor=System.Windows.Input.Cursors.Hand};UiPolish.Primary(submit);container.Children.Add(submit);
    Func<Task> send=async delegate(){
+    if(!submit.IsEnabled)return;
     var nextEmail=email.Text.Trim();
     if(nextEmail==""||password.Password==""){errorText.Text="Введите почту и пароль";return;}
     // For example, a 9-character password is rejected here before any request is sent.

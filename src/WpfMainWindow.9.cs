@@ -145,6 +145,10 @@ namespace ZentaTra
             var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
             var submit = Btn("Подтвердить", Mint, null);
             Func<Task> verify = async delegate {
+                // Return in the code box must not send a second request while the button is
+                // disabled; a failure shows in red even after a resend turned the text mint.
+                if (!submit.IsEnabled) return;
+                errorText.Foreground = B("#FF7183");
                 // Only the trimmed length is checked, not the characters. " 123456 " passes as
                 // "123456", and "abcdef" also reaches the api.
                 if (code.Text.Trim().Length != 6) { errorText.Text = "Введите шестизначный код"; return; }
@@ -206,6 +210,7 @@ namespace ZentaTra
             var errorText = new TextBlock { Foreground = B("#FF7183"), FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
             var submit = Btn("Отправить код", Mint, null);
             Func<Task> send = async delegate {
+                if (!submit.IsEnabled) return;
                 var userEmail = email.Text.Trim();
                 // Only emptiness is checked here. Any other format problem surfaces as the api
                 // exception's message.

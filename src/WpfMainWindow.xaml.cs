@@ -12,6 +12,10 @@ namespace ZentaTra
     {
         Func<Task> verify = async () =>
         {
+            // Return in the code box must not send a second request while the button is disabled;
+            // a failure shows in red even after a resend turned the text mint.
+            if (!submit.IsEnabled) return;
+            errorText.Foreground = B("#FF7183");
             if (code.Text.Trim().Length != 6) { errorText.Text = "Введите шестизначный код"; return; }
             // Disabling the button is the only guard against a second verify while the first is
             // pending; it is re-enabled only on failure, since success leaves this view.
@@ -45,6 +49,7 @@ namespace ZentaTra
     {
         Func<Task> send = async () =>
         {
+            if (!submit.IsEnabled) return;
             string value = email.Text.Trim();
             if (value == "") { errorText.Text = "Введите электронную почту"; return; }
             submit.IsEnabled = false; submit.Content = "Отправляем…";
@@ -66,6 +71,7 @@ namespace ZentaTra
     {
         Func<Task> reset = async () =>
         {
+            if (!submit.IsEnabled) return;
             // Checks run in order: code length, then minimum 10 characters, then match, so only
             // the first failing rule is shown.
             if (code.Text.Trim().Length != 6) { errorText.Text = "Введите шестизначный код"; return; }
