@@ -12,10 +12,13 @@ namespace ZentaTra {
    // The flag stops a manual check from overlapping a background check. It is cleared in the
    // finally block, so a failed check does not block later ones.
    if(updateCheckRunning) return;updateCheckRunning=true;
+   // Only a failure after the download screen replaced the view brings the session view back.
+   bool loading=false;
    try {
     try { var m=await UpdateManager.CheckAsync(); if(m==null){ if(manual) MessageBox.Show("Установлена последняя версия ZentaTra.","Обновления",MessageBoxButton.OK,MessageBoxImage.Information); return; }
      var text="Доступна версия "+m.version+".\n\n"+(m.notes??"")+"\n\nСкачать и установить обновление?";
      if(MessageBox.Show(text,"Обновление ZentaTra",MessageBoxButton.YesNo,MessageBoxImage.Information)!=MessageBoxResult.Yes)return;
+     loading=true;
      Loading("Скачиваем и проверяем обновление…"); var installer=await UpdateManager.DownloadAsync(m);
      // An active tunnel is stopped before the installer starts, and the local
      // state is reset so nothing treats the session as still live during shutdown.
@@ -23,7 +26,7 @@ namespace ZentaTra {
      // allowExit is set and the tray icon hidden before Shutdown so the window lets the app close
      // and no tray icon is left behind while the installer runs.
      UpdateManager.StartInstaller(installer); allowExit=true;tray.Visible=false;Application.Current.Shutdown();
-    }catch(Exception e){Diagnostics.Write("Update",e);if(manual)MessageBox.Show(e.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);if(servers.Count>0)Home();else Login();}
+    }catch(Exception e){Diagnostics.Write("Update",e);if(manual)MessageBox.Show(e.Message,"Обновление ZentaTra",MessageBoxButton.OK,MessageBoxImage.Warning);if(loading){if(servers.Count>0)Home();else Login();}}
    } finally { updateCheckRunning=false; }
   }
   private async System.Threading.Tasks.Task RestoreAsync() {

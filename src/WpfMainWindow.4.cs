@@ -290,7 +290,7 @@ namespace ZentaTra {
         /// </summary>
         static bool ConfigurationRoutesAllIPv6(string config) {
             if(VlessProfile.IsRuntimeConfiguration(config))return true;
-            var match=Regex.Match(config??"","(?im)^AllowedIPs\\s*=\\s*(.+)$");var allowed=match.Success?match.Groups[1].Value:"";
+            var match=Regex.Match(config??"","(?im)^AllowedIPs\\s*=\\s*(.+)$");var allowed=match.Success?match.Groups[1].Value.Trim():"";
             return Regex.IsMatch(allowed,"(^|,\\s*)::/0(\\s*,|$)")||(Regex.IsMatch(allowed,"(^|,\\s*)::/1(\\s*,|$)")&&Regex.IsMatch(allowed,"(^|,\\s*)8000::/1(\\s*,|$)"));
         }
         void CopyLastErrorCode() {

@@ -49,7 +49,7 @@ namespace ZentaTra
                 await Task.Run(() => tunnel.Connect(config));
                 // Connected is declared as soon as the service starts; handshake confirmation is
                 // left to MonitorTunnel.
-                connected = true; connectedSince = DateTime.Now; connectionState = "connected"; snapshotFailureCount = 0; tunnelReadyChecks = 0; RememberServer(candidate);
+                connected = true; connectedSince = DateTime.Now; connectionState = "waiting"; snapshotFailureCount = 0; tunnelReadyChecks = 0; RememberServer(candidate);
                 Diagnostics.Write("Tunnel ready", "server=" + Display(candidate) + "; source=service-running; handshake_monitoring=background");
                 RunVerification(candidate);
                 return true;

@@ -555,9 +555,9 @@ namespace ZentaTra {
             string second;
             // Route rows are entrance→egress chains. Sort by the final egress.
             if (RoutePresentation(server, out first, out second)) {
-                // Takes the text after the first arrow; with no arrow, IndexOf gives -1, so the
-                // whole string is used. For example, "A→B" is looked up as "B".
-                return HomeCountryFromName(first.Substring(first.IndexOf('→') + 1));
+                // Takes the text after the last arrow; with no arrow, LastIndexOf gives -1, so the
+                // whole string is used. For example, "A→B→C" is looked up as "C".
+                return HomeCountryFromName(first.Substring(first.LastIndexOf('→') + 1));
             }
             // A VLESS row whose code matches no row falls through to the location check.
             if (VlessProfile.IsVless(server)) {
