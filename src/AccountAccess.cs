@@ -21,7 +21,6 @@ using System.ServiceProcess;
 using System.Web.Script.Serialization;
 using System.Web;
 using Application = System.Windows.Application;
-using ClipboardBox = System.Windows.Clipboard;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Forms = System.Windows.Forms;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;

@@ -132,11 +132,10 @@ namespace ZentaTra {
             // cancelled caller without ever waiting for the deliberately blocking OS read.
             if (task.IsCompleted || !cancellation.CanBeCanceled) return await task.ConfigureAwait(false);
 
-            Action signal = null;
             // RunContinuationsAsynchronously stops the code after WhenAny from running inline
             // inside the token's callback.
             var cancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var registration = cancellation.Register(signal = () => cancelled.TrySetResult(true));
+            var registration = cancellation.Register(() => cancelled.TrySetResult(true));
             try {
                 var winner = await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false);
                 if (!ReferenceEquals(winner, task)) {

@@ -21,8 +21,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Shapes;
-using IoPath = System.IO.Path;
-using IoPathAlias = System.IO.Path;
 using Path = System.IO.Path;
 using Application = System.Windows.Application;
 

@@ -26,7 +26,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using Encoding = System.Text.Encoding;
-using IoPath = System.IO.Path;
 using Path = System.Windows.Shapes.Path;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MouseButton = System.Windows.Input.MouseButton;

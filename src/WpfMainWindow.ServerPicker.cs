@@ -154,7 +154,7 @@ namespace ZentaTra {
             MouseButtonEventHandler closeOnOutside=null;EventHandler closeOnDeactivate=null,closeOnWindowChange=null;SizeChangedEventHandler closeOnSizeChange=null;
             // Clicks on the picker button itself are excluded. Without this, PreviewMouseDown
             // would close the popup and the button's Click toggle would immediately reopen it.
-            closeOnOutside=(s,e)=>{if(!IsDescendantOf(e.OriginalSource as DependencyObject,popup.Child as DependencyObject)&&!IsDescendantOf(e.OriginalSource as DependencyObject,button))popup.IsOpen=false;};
+            closeOnOutside=(s,e)=>{if(!IsDescendantOf(e.OriginalSource as DependencyObject,popup.Child)&&!IsDescendantOf(e.OriginalSource as DependencyObject,button))popup.IsOpen=false;};
             closeOnDeactivate=(s,e)=>popup.IsOpen=false;
             closeOnWindowChange=(s,e)=>popup.IsOpen=false;
             closeOnSizeChange=(s,e)=>popup.IsOpen=false;
