@@ -1,6 +1,6 @@
 /*
  * Measures and shows server latency on the home page, refreshes the server list from the site,
- * rechecks the tunnel on a timer and after resume, and handles startup, the tray connect action
+ * rechecks the tunnel on a timer and after resume, and handles startup, the tray disconnect action
  * and exit. Pings capture generation counters before awaiting and drop results once those counters
  * change. The flags changingConnection, reconnecting and refreshingHomeCatalog act as shared busy
  * guards that make other actions return early.
@@ -65,7 +65,7 @@ namespace ZentaTra
         catch (Exception ex) { System.Windows.MessageBox.Show(this, ex.Message, "Не удалось обновить доступы"); }
         finally { refreshingHomeCatalog = false; }
     }
-    async void WindowsPower_SuspendingAsync(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
+    async void WindowsPower_ResumedAsync(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
     {
         if (e.Mode != Microsoft.Win32.PowerModes.Resume || !connected) return;
         // Waits 3.5 seconds after resume before checking the tunnel.
@@ -98,7 +98,7 @@ namespace ZentaTra
         tray.Visible = false;
         Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
     }
-    async void TrayConnectionRequested()
+    async void TrayDisconnectRequested()
     {
         if (connected && !changingConnection && !reconnecting) await Toggle();
     }

@@ -182,7 +182,7 @@ namespace ZentaTra {
         void CloseTunnel() { tunnel.Disconnect(); }
         void ShutdownTunnel() { tunnel.Disconnect(); }
         TunnelSnapshot RepairSnapshot() { return tunnel.Snapshot(); }
-        string FailurePolicy() { return tunnel.IPv6ProtectionState(); }
+        string CurrentIPv6Protection() { return tunnel.IPv6ProtectionState(); }
         NetworkRepairResult Repair() { return tunnel.RepairNetwork(); }
 
         /// <summary>

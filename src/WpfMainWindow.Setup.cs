@@ -77,7 +77,7 @@ namespace ZentaTra
             open.Click+=delegate{RestoreWindow();};
             menu.Items.Add(open);
             var disconnect=new Forms.ToolStripMenuItem("Отключить VPN");
-            disconnect.Click+=delegate{TrayConnectionRequested();};
+            disconnect.Click+=delegate{TrayDisconnectRequested();};
             menu.Items.Add(disconnect);
             menu.Items.Add(new Forms.ToolStripSeparator());
             var exit=new Forms.ToolStripMenuItem("Выйти");

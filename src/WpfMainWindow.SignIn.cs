@@ -117,7 +117,7 @@ namespace ZentaTra {
    referral.KeyDown+=async delegate(object s,KeyEventArgs e){if(e.Key==Key.Return)await send();};
    ShowAuthCard(AuthCard("Создание аккаунта","Новая учётная запись ZentaTra","После регистрации потребуется проверка почты",new UIElement[]{container,UiPolish.Link("Уже есть аккаунт? Вернуться ко входу",delegate{Login();})}),email);
   }
-  private async void Exit(object sender,RoutedEventArgs e) { await SaveDiagnosticReport(); }
+  private async void SaveDiagnosticReportClick(object sender,RoutedEventArgs e) { await SaveDiagnosticReport(); }
   /// <summary>
   /// The login and registration card: logo, title, subtitle and hint above the form elements.
   /// </summary>
